@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text.Json;
+using System.Threading;
+using NLog;
+
+namespace DalraNo.Telemetry
+{
+    /// <summary>
+    /// Appends telemetry records, one JSON line each, to the program's telemetry file. Writing
+    /// happens on a background thread, so callers never wait on the disk.
+    /// </summary>
+    public static class Store
+    {
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly Guid SessionId = Guid.NewGuid();
+        private static readonly BlockingCollection<object> Queue = new BlockingCollection<object>();
+
+        internal static string FilePath => Path.Combine(Logging.Folder, AppInfo.Name + ".Telemetry.jsonl");
+
+        static Store()
+        {
+            new Thread(Write) { IsBackground = true, Name = "Telemetry" }.Start();
+        }
+
+        public static void Enqueue(object record) => Queue.Add(record);
+
+        private static void Write()
+        {
+            foreach (var record in Queue.GetConsumingEnumerable())
+            {
+                try
+                {
+                    var type = record.GetType();
+                    var session = type.GetField("SessionId");
+                    if (session?.FieldType == typeof(Guid))
+                        session.SetValue(record, SessionId);
+                    var user = type.GetField("UserId");
+                    if (user?.FieldType == typeof(string))
+                        user.SetValue(record, AppInfo.UserId);
+
+                    var line = $"{{\"Type\":{JsonSerializer.Serialize(type.Name)},\"Record\":{JsonSerializer.Serialize(record, type)}}}";
+                    Directory.CreateDirectory(Logging.Folder);
+                    File.AppendAllText(FilePath, line + Environment.NewLine);
+                }
+                catch (Exception e)
+                {
+                    Logger.Warn(e, "Unable to store telemetry");
+                }
+            }
+        }
+    }
+}
