@@ -1,3 +1,12 @@
+namespace DalraNo {
+    /// <summary>
+    /// An event that carries a message; the base of the gaze, device and drive errors.
+    /// </summary>
+    public class MessageEventArgs : System.EventArgs {
+	public MessageEventArgs(string message) { Message = message; }
+	public string Message { get; }
+    }
+}
 namespace DalraNo.GazeInput {
     /// <summary>
     /// The message passed in is appended after a fixed prefix separated by a space.

@@ -106,6 +106,14 @@ namespace DalraNo.GazeInput.EyeTech
 			}
 		}
 
+		/// <summary>
+		/// Calibrates through QuickLink2; true when the calibration is applied.
+		/// </summary>
+		public System.Threading.Tasks.Task<bool> Calibrate(Window parentWindow)
+		{
+			return Initialize() ? QuickLinkCalibration.Run(_deviceId, parentWindow) : System.Threading.Tasks.Task.FromResult(false);
+		}
+
 		public bool Connect()
 		{
 			Logger.Trace("Connect");
