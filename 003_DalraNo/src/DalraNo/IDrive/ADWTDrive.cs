@@ -85,7 +85,7 @@ namespace DalraNo.IDrive
 
 		public async Task<bool> Initialize()
 		{
-			_udpClient = new UdpClient("192.168.4.1", 2390);
+			_udpClient = new UdpClient(Properties.Settings.Default.ADWTAddress, Properties.Settings.Default.ADWTPort);
 			// A zero due time makes the first tick fire straight away, and it does nothing because
 			// no command has been sent yet.
 			_resendTimer = new Timer(OnResendTick, null, TimeSpan.Zero, ResendTimespan);
