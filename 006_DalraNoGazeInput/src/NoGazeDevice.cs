@@ -30,7 +30,8 @@ namespace DalraNo.GazeInput
 
         public Task<bool> Calibrate(Window parentWindow)
         {
-            throw new System.NotImplementedException();
+            // Nothing to calibrate.
+            return Task.FromResult(false);
         }
 
         public bool Connect()

@@ -54,7 +54,8 @@ namespace DalraNo.GazeInput
 
         public Task<bool> Calibrate(Window parentWindow)
         {
-            throw new NotImplementedException();
+            // Nothing to calibrate.
+            return Task.FromResult(false);
         }
 
         public bool Connect()
