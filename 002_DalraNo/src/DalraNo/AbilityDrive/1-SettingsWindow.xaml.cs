@@ -239,15 +239,15 @@ namespace DalraNo.AbilityDrive
                 // unless it is raised again.
                 _statusError = null;
             }
-            if (GazePointer.GazePointer.DeviceStatus == DeviceStatus.Active)
+            if (GazePointer.GazePointer.DeviceStatus == DeviceStatus.Tracking)
             {
                 StatusMessages.Children.Add(UIHelpers.StatusMessage(GazePointer.GazePointer.DeviceInformation));
-                if (GazePointer.GazePointer.EyeDetectionStatus == EyeDetectionStatus.Ok)
+                if (GazePointer.GazePointer.EyeDetectionStatus == EyeDetectionStatus.TwoEyes)
                     StatusMessages.Children.Add(UIHelpers.StatusMessage(GazePointer.GazePointer.EyeDetectionStatus.GetDisplayName()));
                 else
                     StatusMessages.Children.Add(UIHelpers.WarningMessage(GazePointer.GazePointer.EyeDetectionStatus.GetDisplayName()));
             }
-            else if (GazePointer.GazePointer.DeviceStatus != DeviceStatus.Inactive)
+            else if (GazePointer.GazePointer.DeviceStatus != DeviceStatus.NotAvailable)
             {
                 StatusMessages.Children.Add(UIHelpers.WarningMessage($"{GazePointer.GazePointer.DeviceInformation} {GazePointer.GazePointer.DeviceStatus}"));
             }

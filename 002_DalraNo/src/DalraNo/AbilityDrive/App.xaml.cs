@@ -19,23 +19,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 
-using DalraNo.AbilityDrive.Attributes;
 using DalraNo.AbilityDrive.Enums;
-using DalraNo.AbilityDrive.Items.Commands;
 using DalraNo.AbilityDrive.Messages;
-using DalraNo.AbilityDrive.Widgetry.ColorPicker;
-using DalraNo.AbilityDrive.Widgetry.Templates;
 
 using DalraNo.Camera;
 
-using DalraNo.GazeControls.Commands;
 using DalraNo.GazeInput.Metrics;
 using DalraNo.GazeInput.Windows;
 using DalraNo.GazePointer;
 
-using DalraNo.IDrive.Definition;
-using DalraNo.IDrive.Definition.Buttons;
-using DalraNo.IDrive.Definition.Buttons.Support;
 
 using DalraNo.Integration;
 
@@ -45,9 +37,7 @@ using DalraNo.Reliability;
 
 using DalraNo.Telemetry;
 
-using DalraNo.Xml;
 
-using static DalraNo.IDrive.Definition.Buttons.Label;
 
 namespace DalraNo.AbilityDrive {
 	/// <summary>
