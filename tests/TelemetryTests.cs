@@ -13,6 +13,7 @@ namespace DalraNo.Tests
         [System.Text.Json.Serialization.JsonInclude] public Guid SessionId;
         [System.Text.Json.Serialization.JsonInclude] public string UserId;
         [System.Text.Json.Serialization.JsonInclude] public int Hits;
+        [System.Text.Json.Serialization.JsonInclude] public double Cpu;
         public int Skipped;
     }
 
@@ -36,13 +37,15 @@ namespace DalraNo.Tests
         public void EnqueueWritesIncludedFieldsWithSessionAndUser()
         {
             var hits = new Random().Next(1000000, 9999999);
-            Store.Enqueue(new TelemetryRecord { Hits = hits, Skipped = 5 });
+            // A measurement that could not be taken is NaN.
+            Store.Enqueue(new TelemetryRecord { Hits = hits, Cpu = double.NaN, Skipped = 5 });
             var line = WaitForLine(Store.FilePath, $"\"Hits\":{hits}");
 
             Assert.NotNull(line);
             Assert.StartsWith("{\"Type\":\"TelemetryRecord\"", line);
             Assert.Contains($"\"UserId\":\"{AppInfo.UserId}\"", line);
             Assert.DoesNotContain($"\"SessionId\":\"{Guid.Empty}\"", line);
+            Assert.Contains("\"Cpu\":\"NaN\"", line);
             Assert.DoesNotContain("Skipped", line);
         }
 

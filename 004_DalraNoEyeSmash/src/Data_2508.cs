@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
 using DalraNo.Telemetry;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -42,4 +45,35 @@ public class Data_2508
     [JsonInclude] public double LeftEdgeAccuracy;
     [JsonInclude] public double RightEdgeAccuracy;
     [JsonInclude] public double CenterAccuracy;
+
+    /// <summary>
+    /// Sets the accuracy fields from the hits, each a place (0 to 8, the 3x3 screen grid read
+    /// row by row) and the distance from where the gaze rested to the target's centre, and from
+    /// the gaze samples in order. A place with no hits gets NaN.
+    /// </summary>
+    internal void SetAccuracy(IList<(int Place, double Distance)> hits, IList<Point> samples)
+    {
+        var distances = hits.Select(h => h.Distance).ToList();
+        AverageSpatialAccuracy = distances.Count == 0 ? double.NaN : distances.Average();
+        SpatialAccuracyStdDev = distances.Count == 0 ? double.NaN
+            : Math.Sqrt(distances.Average(d => (d - AverageSpatialAccuracy) * (d - AverageSpatialAccuracy)));
+
+        double At(int place)
+        {
+            var here = hits.Where(h => h.Place == place).Select(h => h.Distance).ToList();
+            return here.Count == 0 ? double.NaN : here.Average();
+        }
+        TopLeftCornerAccuracy = At(0);
+        TopEdgeAccuracy = At(1);
+        TopRightCornerAccuracy = At(2);
+        LeftEdgeAccuracy = At(3);
+        CenterAccuracy = At(4);
+        RightEdgeAccuracy = At(5);
+        BottomLeftCornerAccuracy = At(6);
+        BottomEdgeAccuracy = At(7);
+        BottomRightCornerAccuracy = At(8);
+
+        SampleToSampleRMS = samples.Count < 2 ? double.NaN
+            : Math.Sqrt(samples.Zip(samples.Skip(1), (a, b) => (b - a).LengthSquared).Average());
+    }
 }

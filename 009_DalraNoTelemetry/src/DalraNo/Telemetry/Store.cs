@@ -16,6 +16,13 @@ namespace DalraNo.Telemetry
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private static readonly Guid SessionId = Guid.NewGuid();
         private static readonly BlockingCollection<object> Queue = new BlockingCollection<object>();
+        /// <summary>
+        /// Measurements that could not be taken are NaN, which JSON has no number for.
+        /// </summary>
+        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions
+        {
+            NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals
+        };
 
         internal static string FilePath => Path.Combine(Logging.Folder, AppInfo.Name + ".Telemetry.jsonl");
 
@@ -40,7 +47,7 @@ namespace DalraNo.Telemetry
                     if (user?.FieldType == typeof(string))
                         user.SetValue(record, AppInfo.UserId);
 
-                    var line = $"{{\"Type\":{JsonSerializer.Serialize(type.Name)},\"Record\":{JsonSerializer.Serialize(record, type)}}}";
+                    var line = $"{{\"Type\":{JsonSerializer.Serialize(type.Name)},\"Record\":{JsonSerializer.Serialize(record, type, Options)}}}";
                     Directory.CreateDirectory(Logging.Folder);
                     File.AppendAllText(FilePath, line + Environment.NewLine);
                 }

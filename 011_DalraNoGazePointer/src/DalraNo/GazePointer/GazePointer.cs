@@ -58,6 +58,11 @@ namespace DalraNo.GazePointer
         /// </summary>
         public static event EventHandler<MessageEventArgs> Error;
 
+        /// <summary>
+        /// Every gaze sample of the current tracker, on the tracker's thread.
+        /// </summary>
+        public static event EventHandler<GazeEventArgs> GazePoint;
+
         static GazePointer()
         {
             GazeDeviceDetector.DeviceError += (s, e) => Error?.Invoke(s, e);
@@ -189,6 +194,7 @@ namespace DalraNo.GazePointer
         /// </summary>
         private static void OnGazePoint(object sender, GazeEventArgs e)
         {
+            GazePoint?.Invoke(sender, e);
             GazePointer[] pointers;
             lock (DeviceLock)
                 pointers = Pointers.ToArray();
