@@ -28,6 +28,7 @@ namespace DalraNo.GazePointer
         private static readonly List<GazePointer> Pointers = new List<GazePointer>();
         private static IGazeDevice _device;
         private static Timer _retryTimer;
+        private static int _finding;
 
         /// <summary>
         /// Used when neither the callback nor the constructor gives parameters: the same quick
@@ -161,7 +162,21 @@ namespace DalraNo.GazePointer
 
         private static void FindDevice()
         {
-            IGazeDevice device = GazeDeviceDetector.FindGazeDevice();
+            // A slow search must not overlap the next retry.
+            if (Interlocked.Exchange(ref _finding, 1) == 1)
+                return;
+            try
+            {
+                Adopt(GazeDeviceDetector.FindGazeDevice());
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _finding, 0);
+            }
+        }
+
+        private static void Adopt(IGazeDevice device)
+        {
             if (device is NoGazeDevice || device.DeviceStatus == DeviceStatus.NotAvailable)
             {
                 if (!Reliability.DebugMode.Debug)
@@ -173,7 +188,7 @@ namespace DalraNo.GazePointer
             {
                 if (_device != null || Pointers.Count == 0)
                 {
-                    if (device is PseudoGazeDevice) device.Dispose();
+                    if (device != _device) device.Dispose();
                     return;
                 }
                 _device = device;
