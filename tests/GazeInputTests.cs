@@ -68,13 +68,15 @@ namespace DalraNo.Tests
         public void CountsSamplesAndTheirTimingJitter()
         {
             Measure.Calculate();
+            var elapsed = System.Diagnostics.Stopwatch.StartNew();
             // Gaps of 10, 20, 10, 20 ms: mean 15, each 5 away from it.
             foreach (var t in new long[] { 0, 10, 30, 40, 60 })
                 Measure.Tick(this, new GazeEventArgs(0.5, 0.5, t, true, EyeDetectionStatus.TwoEyes));
             Thread.Sleep(100);
             Measure.Calculate();
 
-            Assert.InRange(Measure.FPS, 5 / 1.0, 5 / 0.1);
+            // Five samples over the time between the two calculations.
+            Assert.InRange(Measure.FPS * elapsed.Elapsed.TotalSeconds, 4.5, 5.5);
             Assert.Equal(5, Measure.JitterAverage, 6);
             Assert.Equal(5, Measure.JitterMaximum, 6);
 

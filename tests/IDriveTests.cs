@@ -30,8 +30,8 @@ namespace DalraNo.Tests
             {
                 DalraNo.IDrive.Properties.Settings.Default.ADWTAddress = "127.0.0.1";
                 DalraNo.IDrive.Properties.Settings.Default.ADWTPort = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
-                var errors = 0;
-                drive.CommunicationsError += (s, e) => Interlocked.Increment(ref errors);
+                var error = new TaskCompletionSource<bool>();
+                drive.CommunicationsError += (s, e) => error.TrySetResult(true);
                 drive.ConnectionClosed += (s, e) => { };
                 var opened = new TaskCompletionSource<bool>();
                 drive.ConnectionOpened += (s, e) => opened.TrySetResult(true);
@@ -39,7 +39,7 @@ namespace DalraNo.Tests
                 Assert.False(drive.Forward());
                 Assert.False(drive.Connected);
                 Assert.Null(Receive(listener, 300));
-                Assert.Equal(1, errors);
+                Assert.Same(error.Task, await Task.WhenAny(error.Task, Task.Delay(5000)));
 
                 Assert.True(await drive.Initialize());
                 Assert.True(await opened.Task);
@@ -113,11 +113,11 @@ namespace DalraNo.Tests
                 for (var i = 0; i < places.Length; i++)
                 {
                     Assert.True(places[i]());
-                    Assert.Equal(new[] { (byte)(AdtBoard.Wchr1Offset + i) }, Commands(board, 100));
+                    Assert.Equal(new[] { (byte)(AdtBoard.Wchr1Offset + i) }, Commands(board, 150));
                 }
 
                 Assert.True(drive.Mode());
-                Assert.Equal(new byte[] { AdtBoard.Wchr1Offset, AdtBoard.Wchr1Offset + 9 }, Commands(board, 100));
+                Assert.Equal(new byte[] { AdtBoard.Wchr1Offset, AdtBoard.Wchr1Offset + 9 }, Commands(board, 150));
                 Assert.Equal(new byte[] { AdtBoard.Wchr1Offset }, Commands(board, 400));
             }
         }

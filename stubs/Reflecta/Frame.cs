@@ -23,7 +23,7 @@ namespace Reflecta
         public static System.IO.Stream OpenPort(string portName)
         {
             if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
-                return new System.IO.FileStream(portName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite, 1);
+                return new DeviceStream(portName);
             var port = new System.IO.Ports.SerialPort(portName, 115200) { ReadTimeout = 200 };
             port.Open();
             return port.BaseStream;
@@ -50,6 +50,43 @@ namespace Reflecta
             if (b == End) bytes.AddRange(new[] { Esc, EscEnd });
             else if (b == Esc) bytes.AddRange(new[] { Esc, EscEsc });
             else bytes.Add(b);
+        }
+
+        /// <summary>
+        /// A serial device opened as two files, one to read and one to write: a single file
+        /// stream drops the bytes it has read ahead when it is written to.
+        /// </summary>
+        private sealed class DeviceStream : System.IO.Stream
+        {
+            private readonly System.IO.FileStream _read;
+            private readonly System.IO.FileStream _write;
+
+            public DeviceStream(string path)
+            {
+                _read = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite, 1);
+                _write = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite, 1);
+            }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new System.NotSupportedException();
+            public override long Position { get => throw new System.NotSupportedException(); set => throw new System.NotSupportedException(); }
+            public override int Read(byte[] buffer, int offset, int count) => _read.Read(buffer, offset, count);
+            public override void Write(byte[] buffer, int offset, int count) => _write.Write(buffer, offset, count);
+            public override void Flush() => _write.Flush();
+            public override long Seek(long offset, System.IO.SeekOrigin origin) => throw new System.NotSupportedException();
+            public override void SetLength(long value) => throw new System.NotSupportedException();
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                {
+                    _write.Dispose();
+                    _read.Dispose();
+                }
+                base.Dispose(disposing);
+            }
         }
 
         /// <summary>
