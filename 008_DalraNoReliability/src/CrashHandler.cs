@@ -33,6 +33,7 @@ namespace DalraNo.Reliability
         {
             try
             {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(CrashLogFilePath));
                 System.IO.File.AppendAllText(CrashLogFilePath, $"\n\n{DateTime.Now} {AppInfo.Name} {AppInfo.Version} {AppInfo.UserId}\n");
                 System.IO.File.AppendAllText(CrashLogFilePath, ex.ToString());
             }

@@ -41,6 +41,11 @@ namespace Microsoft.Shell
             {
                 return false;
             }
+            catch (UnauthorizedAccessException)
+            {
+                // It exists, held by a copy this user may not open.
+                return true;
+            }
         }
 
         /// <summary>
