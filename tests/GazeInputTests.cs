@@ -67,16 +67,19 @@ namespace DalraNo.Tests
         [Fact]
         public void CountsSamplesAndTheirTimingJitter()
         {
+            var outer = System.Diagnostics.Stopwatch.StartNew();
             Measure.Calculate();
-            var elapsed = System.Diagnostics.Stopwatch.StartNew();
+            var inner = System.Diagnostics.Stopwatch.StartNew();
             // Gaps of 10, 20, 10, 20 ms: mean 15, each 5 away from it.
             foreach (var t in new long[] { 0, 10, 30, 40, 60 })
                 Measure.Tick(this, new GazeEventArgs(0.5, 0.5, t, true, EyeDetectionStatus.TwoEyes));
             Thread.Sleep(100);
+            var shortest = inner.Elapsed.TotalSeconds;
             Measure.Calculate();
+            var longest = outer.Elapsed.TotalSeconds;
 
             // Five samples over the time between the two calculations.
-            Assert.InRange(Measure.FPS * elapsed.Elapsed.TotalSeconds, 4.5, 5.5);
+            Assert.InRange(Measure.FPS, 5 / longest, 5 / shortest);
             Assert.Equal(5, Measure.JitterAverage, 6);
             Assert.Equal(5, Measure.JitterMaximum, 6);
 

@@ -11,7 +11,10 @@ namespace DalraNo.GazeInput.Metrics
     {
         private static readonly object Lock = new object();
         private static List<long> _timestamps = new List<long>();
-        private static DateTime _start = DateTime.Now;
+        /// <summary>
+        /// Monotonic, so a change of the wall clock does not distort the rate.
+        /// </summary>
+        private static readonly System.Diagnostics.Stopwatch Since = System.Diagnostics.Stopwatch.StartNew();
 
         /// <summary>Samples per second.</summary>
         public static double FPS { get; private set; }
@@ -36,9 +39,8 @@ namespace DalraNo.GazeInput.Metrics
             {
                 samples = _timestamps;
                 _timestamps = new List<long>();
-                var now = DateTime.Now;
-                seconds = (now - _start).TotalSeconds;
-                _start = now;
+                seconds = Since.Elapsed.TotalSeconds;
+                Since.Restart();
             }
 
             FPS = seconds > 0 ? samples.Count / seconds : 0;
