@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -211,20 +209,12 @@ namespace DalraNo.AbilityDrive
                 button.Width = 180;
                 button.Height = 140;
             }
-            button.PreviewMouseLeftButtonDown += (s, e) => Press(state);
+            button.PreviewMouseLeftButtonDown += (s, e) => Execute(state);
             button.PreviewMouseLeftButtonUp += (s, e) => Release(state);
             button.MouseLeave += (s, e) => { if (Mouse.LeftButton == MouseButtonState.Pressed) Release(state); };
             Grid.SetRow(button, row);
             Grid.SetColumn(button, column);
             DriveGrid.Children.Add(button);
-        }
-
-        /// <summary>
-        /// A drive button goes down: its command starts.
-        /// </summary>
-        private void Press(DriveState state)
-        {
-            Execute(state);
         }
 
         /// <summary>
