@@ -77,6 +77,13 @@ namespace QuickLink2DotNet
         public static QLError QLDevice_GetFrame(int deviceId, int waitTime, ref QLFrameData frame) => QuickLink2API.QLDevice_GetFrame(deviceId, waitTime, ref frame);
         public static QLError QLDevice_Stop_All() => QuickLink2API.QLDevice_Stop_All();
         public static QLError QLSettings_Create(int sourceId, ref int settingsId) => QuickLink2API.QLSettings_Create(sourceId, out settingsId);
+        public static QLError QLDevice_ApplyCalibration(int deviceId, int calibrationId) => QuickLink2API.QLDevice_ApplyCalibration(deviceId, calibrationId);
+        public static QLError QLCalibration_Create(int sourceId, out int calibrationId) => QuickLink2API.QLCalibration_Create(sourceId, out calibrationId);
+        public static QLError QLCalibration_Initialize(int deviceId, int calibrationId, QLCalibrationType type) => QuickLink2API.QLCalibration_Initialize(deviceId, calibrationId, type);
+        public static QLError QLCalibration_GetTargets(int calibrationId, ref int numTargets, QLCalibrationTarget[] targets) => QuickLink2API.QLCalibration_GetTargets(calibrationId, ref numTargets, targets);
+        public static QLError QLCalibration_Calibrate(int calibrationId, int targetId, int duration, bool block) => QuickLink2API.QLCalibration_Calibrate(calibrationId, targetId, duration, block);
+        public static QLError QLCalibration_Cancel(int calibrationId) => QuickLink2API.QLCalibration_Cancel(calibrationId);
+        public static QLError QLCalibration_Finalize(int calibrationId) => QuickLink2API.QLCalibration_Finalize(calibrationId);
     }
 
     public static class QuickLink2API

@@ -109,7 +109,7 @@ namespace DalraNo.GazeInput.EyeTech
 		/// </summary>
 		public System.Threading.Tasks.Task<bool> Calibrate(Window parentWindow)
 		{
-			return Initialize() ? QuickLinkCalibration.Run(_deviceId, parentWindow) : System.Threading.Tasks.Task.FromResult(false);
+			return Initialize() ? QuickLinkCalibration.Run(_deviceId, parentWindow, api2020: true) : System.Threading.Tasks.Task.FromResult(false);
 		}
 
 		public bool Connect()

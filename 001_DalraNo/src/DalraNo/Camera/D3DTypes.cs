@@ -72,7 +72,7 @@ namespace DalraNo.Camera
     /// </summary>
     internal static class Direct3D9
     {
-        private const int D3D_SDK_VERSION = 32;
+        internal const int D3D_SDK_VERSION = 32;
         private const int GetAdapterDisplayModeSlot = 8;
         private const int GetDeviceCapsSlot = 14;
         private const int CreateDeviceExSlot = 20;

@@ -36,7 +36,7 @@ namespace DalraNo.Camera
         {
             try
             {
-                if (Direct3D9.Direct3DCreate9Ex(32, out _direct3D) < 0 || _direct3D == IntPtr.Zero)
+                if (Direct3D9.Direct3DCreate9Ex(Direct3D9.D3D_SDK_VERSION, out _direct3D) < 0 || _direct3D == IntPtr.Zero)
                     return false;
                 if (Direct3D9.GetAdapterDisplayMode(_direct3D, out var mode) < 0 || Direct3D9.GetDeviceCaps(_direct3D, out var caps) < 0)
                     return false;

@@ -128,12 +128,21 @@ namespace DalraNo.GazePointer
         }
 
         /// <summary>
-        /// The tracker's own calibration; false where there is no tracker.
+        /// The tracker's own calibration; false where there is no tracker or it does not calibrate.
         /// </summary>
         public Task<bool> LaunchRecalibration()
         {
             var device = _device;
-            return device == null ? Task.FromResult(false) : device.Calibrate(_window);
+            if (device == null)
+                return Task.FromResult(false);
+            try
+            {
+                return device.Calibrate(_window);
+            }
+            catch (NotSupportedException)
+            {
+                return Task.FromResult(false);
+            }
         }
 
         public void Dispose()
