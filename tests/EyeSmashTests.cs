@@ -12,7 +12,7 @@ namespace DalraNo.Tests
         {
             var record = new Data_2508();
             record.SetAccuracy(new[] { (0, 10.0), (0, 20.0), (4, 30.0), (8, 40.0) },
-                new[] { new Point(0, 0), new Point(3, 4), new Point(3, 4), new Point(3, 16) });
+                new[] { new[] { new Point(0, 0), new Point(3, 4) }, new[] { new Point(90, 90), new Point(90, 90), new Point(90, 102) } });
 
             Assert.Equal(25, record.AverageSpatialAccuracy, 6);
             Assert.Equal(Math.Sqrt(125), record.SpatialAccuracyStdDev, 6);
@@ -20,7 +20,7 @@ namespace DalraNo.Tests
             Assert.Equal(30, record.CenterAccuracy, 6);
             Assert.Equal(40, record.BottomRightCornerAccuracy, 6);
             Assert.True(double.IsNaN(record.TopEdgeAccuracy));
-            // Steps of 5, 0 and 12: sqrt((25 + 0 + 144) / 3).
+            // Steps of 5, 0 and 12, not the jump between the dwells: sqrt((25 + 0 + 144) / 3).
             Assert.Equal(Math.Sqrt(169 / 3.0), record.SampleToSampleRMS, 6);
         }
 
@@ -28,7 +28,7 @@ namespace DalraNo.Tests
         public void NoHitsLeaveTheAccuracyUnknown()
         {
             var record = new Data_2508();
-            record.SetAccuracy(new (int, double)[0], new[] { new Point(1, 1) });
+            record.SetAccuracy(new (int, double)[0], new[] { new[] { new Point(1, 1) }, new Point[0] });
             Assert.True(double.IsNaN(record.AverageSpatialAccuracy));
             Assert.True(double.IsNaN(record.SpatialAccuracyStdDev));
             Assert.True(double.IsNaN(record.SampleToSampleRMS));

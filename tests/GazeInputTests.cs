@@ -65,23 +65,29 @@ namespace DalraNo.Tests
     public class MeasureTests
     {
         [Fact]
-        public void CountsSamplesAndTheirTimingJitter()
+        public void CountsSamplesAndTimesThemByArrival()
         {
+            void Tick(long timestamp) => Measure.Tick(this, new GazeEventArgs(0.5, 0.5, timestamp, true, EyeDetectionStatus.TwoEyes));
             var outer = System.Diagnostics.Stopwatch.StartNew();
             Measure.Calculate();
             var inner = System.Diagnostics.Stopwatch.StartNew();
-            // Gaps of 10, 20, 10, 20 ms: mean 15, each 5 away from it.
-            foreach (var t in new long[] { 0, 10, 30, 40, 60 })
-                Measure.Tick(this, new GazeEventArgs(0.5, 0.5, t, true, EyeDetectionStatus.TwoEyes));
+            // The samples' own timestamps, here on mixed clocks, are not used.
+            var ticking = System.Diagnostics.Stopwatch.StartNew();
+            Tick(0);
+            Thread.Sleep(100);
+            Tick(1_000_000_000_000);
+            Tick(5);
+            var ticked = ticking.Elapsed.TotalMilliseconds;
             Thread.Sleep(100);
             var shortest = inner.Elapsed.TotalSeconds;
             Measure.Calculate();
             var longest = outer.Elapsed.TotalSeconds;
 
-            // Five samples over the time between the two calculations.
-            Assert.InRange(Measure.FPS, 5 / longest, 5 / shortest);
-            Assert.Equal(5, Measure.JitterAverage, 6);
-            Assert.Equal(5, Measure.JitterMaximum, 6);
+            // Three samples over the time between the two calculations.
+            Assert.InRange(Measure.FPS, 3 / longest, 3 / shortest);
+            // Gaps of about 100 ms and about 0: each half their difference away from the mean.
+            Assert.InRange(Measure.JitterAverage, 45, ticked / 2);
+            Assert.Equal(Measure.JitterAverage, Measure.JitterMaximum, 6);
 
             // Nothing since the last calculation.
             Measure.Calculate();

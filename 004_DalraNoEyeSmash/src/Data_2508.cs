@@ -28,8 +28,8 @@ public class Data_2508
     [JsonInclude] public double AverageSpatialAccuracy;
     [JsonInclude] public double SpatialAccuracyStdDev;
     /// <summary>
-    /// Root-mean-square distance between consecutive gaze samples, measuring jitter rather than
-    /// offset from the target.
+    /// Root-mean-square distance between consecutive gaze samples within each dwell, measuring
+    /// jitter rather than offset from the target.
     /// </summary>
     [JsonInclude] public double SampleToSampleRMS;
     /// <summary>
@@ -49,9 +49,9 @@ public class Data_2508
     /// <summary>
     /// Sets the accuracy fields from the hits, each a place (0 to 8, the 3x3 screen grid read
     /// row by row) and the distance from where the gaze rested to the target's centre, and from
-    /// the gaze samples in order. A place with no hits gets NaN.
+    /// the gaze samples of each dwell in order. A place with no hits gets NaN.
     /// </summary>
-    internal void SetAccuracy(IList<(int Place, double Distance)> hits, IList<Point> samples)
+    internal void SetAccuracy(IList<(int Place, double Distance)> hits, IEnumerable<IList<Point>> dwells)
     {
         var distances = hits.Select(h => h.Distance).ToList();
         AverageSpatialAccuracy = distances.Count == 0 ? double.NaN : distances.Average();
@@ -73,7 +73,8 @@ public class Data_2508
         BottomEdgeAccuracy = At(7);
         BottomRightCornerAccuracy = At(8);
 
-        SampleToSampleRMS = samples.Count < 2 ? double.NaN
-            : Math.Sqrt(samples.Zip(samples.Skip(1), (a, b) => (b - a).LengthSquared).Average());
+        // Never across the jump from one dwell to the next.
+        var steps = dwells.SelectMany(d => d.Zip(d.Skip(1), (a, b) => (b - a).LengthSquared)).ToList();
+        SampleToSampleRMS = steps.Count == 0 ? double.NaN : Math.Sqrt(steps.Average());
     }
 }

@@ -42,7 +42,7 @@ public partial class MainWindow : Window
 
     private readonly Random _random = new Random();
     private readonly Queue<int> _places = new Queue<int>();
-    private readonly List<Point> _samples = new List<Point>();
+    private readonly List<IList<Point>> _dwells = new List<IList<Point>>();
     private readonly List<Point> _dwellSamples = new List<Point>();
     private readonly List<(int Place, double Distance)> _hits = new List<(int, double)>();
     private GazePointer.GazePointer _gp;
@@ -72,11 +72,7 @@ public partial class MainWindow : Window
     {
         if (e.Eyes == EyeDetectionStatus.NoEyes || double.IsNaN(e.Screen.X) || double.IsNaN(e.Screen.Y))
             return;
-        Dispatcher.BeginInvoke(new Action(() =>
-        {
-            _samples.Add(e.Screen);
-            _dwellSamples.Add(e.Screen);
-        }));
+        Dispatcher.BeginInvoke(new Action(() => _dwellSamples.Add(e.Screen)));
     }
 
     /// <summary>
@@ -113,6 +109,7 @@ public partial class MainWindow : Window
             : PointToScreen(Mouse.GetPosition(this));
         var distance = (rested - centre).Length;
         _hits.Add((_place, distance));
+        _dwells.Add(_dwellSamples.ToList());
         _points += Math.Max(10, 100 - (int)(distance / 5));
         ShowScore();
         NextTarget();
@@ -143,7 +140,7 @@ public partial class MainWindow : Window
                 Hits = _hits.Count,
                 Points = _points
             };
-            record.SetAccuracy(_hits, _samples);
+            record.SetAccuracy(_hits, _dwells);
             Logger.Info($"Session: {record.Hits} hits, {record.Points} points, {record.AverageSpatialAccuracy:F1} px average accuracy");
             Store.Enqueue(record);
         }

@@ -10,9 +10,10 @@ namespace DalraNo.GazeInput.Metrics
     public static class Measure
     {
         private static readonly object Lock = new object();
-        private static List<long> _timestamps = new List<long>();
+        private static List<double> _timestamps = new List<double>();
         /// <summary>
-        /// Monotonic, so a change of the wall clock does not distort the rate.
+        /// Monotonic, so a change of the wall clock does not distort the rate; it also times each
+        /// sample's arrival, as the trackers stamp samples on clocks that differ by validity.
         /// </summary>
         private static readonly System.Diagnostics.Stopwatch Since = System.Diagnostics.Stopwatch.StartNew();
 
@@ -28,17 +29,17 @@ namespace DalraNo.GazeInput.Metrics
         public static void Tick(object sender, GazeEventArgs e)
         {
             lock (Lock)
-                _timestamps.Add(e.Timestamp);
+                _timestamps.Add(Since.Elapsed.TotalMilliseconds);
         }
 
         public static void Calculate()
         {
-            List<long> samples;
+            List<double> samples;
             double seconds;
             lock (Lock)
             {
                 samples = _timestamps;
-                _timestamps = new List<long>();
+                _timestamps = new List<double>();
                 seconds = Since.Elapsed.TotalSeconds;
                 Since.Restart();
             }
@@ -49,7 +50,7 @@ namespace DalraNo.GazeInput.Metrics
                 JitterAverage = JitterMaximum = 0;
                 return;
             }
-            var gaps = samples.Zip(samples.Skip(1), (a, b) => (double)(b - a)).ToList();
+            var gaps = samples.Zip(samples.Skip(1), (a, b) => b - a).ToList();
             var mean = gaps.Average();
             var deviations = gaps.Select(g => Math.Abs(g - mean)).ToList();
             JitterAverage = deviations.Average();

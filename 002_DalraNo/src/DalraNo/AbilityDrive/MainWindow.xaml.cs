@@ -67,8 +67,17 @@ namespace DalraNo.AbilityDrive
             _drive.CommunicationsError += (s, ex) => Logger.Warn(ex, "Drive communications error");
 
             Build();
+            // Sent once, when the pointer's first tracker search has answered (on a pool thread).
+            EventHandler submit = null;
+            submit = (s, a) =>
+            {
+                GazeInput.GazeDeviceDetector.DeviceAdded -= submit;
+                GazeInput.GazeDeviceDetector.DeviceUnavailable -= submit;
+                App.SubmitADMetrics(((GazeInput.IGazeDevice)s).Information, DeviceInformation.DeviceModel, _settings.DriveLayout, _settings.ShowMode);
+            };
+            GazeInput.GazeDeviceDetector.DeviceAdded += submit;
+            GazeInput.GazeDeviceDetector.DeviceUnavailable += submit;
             _gp = new GazePointer.GazePointer(this, null, GazeClickParametersFor, _settings.GazeDot);
-            App.SubmitADMetrics(GazePointer.GazePointer.DeviceInformation, DeviceInformation.DeviceModel, _settings.DriveLayout, _settings.ShowMode);
 
             DriveStatusText.Text = Localization.Resources.StatusConnecting;
             if (!await _drive.Initialize())

@@ -9,13 +9,15 @@ namespace DalraNo.Telemetry
 {
     /// <summary>
     /// Appends telemetry records, one JSON line each, to the program's telemetry file. Writing
-    /// happens on a background thread, so callers never wait on the disk.
+    /// happens on a background thread, so callers never wait on the disk; at exit, what is queued
+    /// is written first.
     /// </summary>
     public static class Store
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         private static readonly Guid SessionId = Guid.NewGuid();
         private static readonly BlockingCollection<object> Queue = new BlockingCollection<object>();
+        private static readonly Thread Writer = new Thread(Write) { IsBackground = true, Name = "Telemetry" };
         /// <summary>
         /// Measurements that could not be taken are NaN, which JSON has no number for.
         /// </summary>
@@ -28,7 +30,13 @@ namespace DalraNo.Telemetry
 
         static Store()
         {
-            new Thread(Write) { IsBackground = true, Name = "Telemetry" }.Start();
+            Writer.Start();
+            // The runtime gives all exit handlers together about two seconds.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                Queue.CompleteAdding();
+                Writer.Join(TimeSpan.FromSeconds(1));
+            };
         }
 
         public static void Enqueue(object record) => Queue.Add(record);

@@ -207,7 +207,11 @@ namespace DalraNo.GazePointer
             }
             Logger.Info($"Gaze device {device.Information}");
             if (device is PseudoGazeDevice)
+            {
+                // Measured as the detector measures a tracker it connects.
+                device.GazePoint += GazeInput.Metrics.Measure.Tick;
                 device.Connect();
+            }
         }
 
         private static void OnGazeError(object sender, MessageEventArgs e) => Error?.Invoke(sender, e);
