@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -33,6 +34,17 @@ namespace DalraNo.AbilityDrive
             MouseDownDelay = uint.MaxValue,
             MouseUpDelay = uint.MaxValue,
             RepeatMouseDownDelay = uint.MaxValue
+        };
+
+        /// <summary>
+        /// A drive button held by gaze: pressed as quickly as by GazeDelay, and released only when
+        /// the gaze leaves it.
+        /// </summary>
+        private static readonly GazeClickParameters HoldGazeClick = new GazeClickParameters
+        {
+            MouseDownDelay = 50,
+            MouseUpDelay = uint.MaxValue,
+            RepeatMouseDownDelay = 100
         };
 
         internal IDrive.IDrive _drive;
@@ -78,7 +90,11 @@ namespace DalraNo.AbilityDrive
             GazeInput.GazeDeviceDetector.DeviceAdded += submit;
             GazeInput.GazeDeviceDetector.DeviceUnavailable += submit;
             _gp = new GazePointer.GazePointer(this, null, GazeClickParametersFor, _settings.GazeDot);
+            await Connect();
+        }
 
+        private async Task Connect()
+        {
             DriveStatusText.Text = Localization.Resources.StatusConnecting;
             if (!await _drive.Initialize())
                 DriveStatusText.Text = Localization.Resources.StatusNotConnected;
@@ -115,10 +131,11 @@ namespace DalraNo.AbilityDrive
                 _settings.Save();
             }
             _driveMode = mode;
-            Execute(DriveState.Stop, false);
+            ActionText.Text = Localization.Resources.ActionIdle;
 
             BuildDriveButtons();
             ModeButton.Visibility = _settings.ShowMode == Visibility.Visible ? Visibility.Visible : Visibility.Collapsed;
+            GazeDelay.SetGazeSlow(ModeButton, true);
 
             var touchOnly = _settings.SettingsButtonActivation == SettingsButtonActivation.TouchOnly;
             GazeDelay.SetGazeSlow(SettingsButton, !touchOnly);
@@ -134,12 +151,16 @@ namespace DalraNo.AbilityDrive
         {
             if (element == SettingsButton && _settings.SettingsButtonActivation == SettingsButtonActivation.TouchOnly)
                 return NoGazeClick;
+            if (element.Tag is DriveState && (_driveMode == DriveMode.Momentary || _driveMode == DriveMode.Semi_Latched))
+                return HoldGazeClick;
             return GazeDelay.GetGazeClickParameters(element);
         }
 
+        /// <summary>
+        /// Starts on a free canvas: the camera was detached before the settings window opened.
+        /// </summary>
         private void StartCamera()
         {
-            CameraView.Detach(CameraCanvas);
             CameraStatusText.Text = "";
             if (_settings.DriveLayout == DriveLayout.Peds3 && _settings.PedsNoCamera)
                 return;
@@ -218,6 +239,8 @@ namespace DalraNo.AbilityDrive
                 button.Width = 180;
                 button.Height = 140;
             }
+            // A held touch is a mouse-down at once, not when it lifts.
+            Stylus.SetIsPressAndHoldEnabled(button, false);
             button.PreviewMouseLeftButtonDown += (s, e) => Execute(state);
             button.PreviewMouseLeftButtonUp += (s, e) => Release(state);
             button.MouseLeave += (s, e) => { if (Mouse.LeftButton == MouseButtonState.Pressed) Release(state); };
@@ -267,13 +290,17 @@ namespace DalraNo.AbilityDrive
             App.ActionTaken();
         }
 
-        private void SettingsButton_Click(object sender, RoutedEventArgs e)
+        private async void SettingsButton_Click(object sender, RoutedEventArgs e)
         {
             Execute(DriveState.Stop, false);
+            // The settings window previews every camera, this one included.
+            CameraView.Detach(CameraCanvas);
             var settings = new SettingsWindow { Owner = this };
             if (settings.ShowDialog() == true)
             {
                 Build();
+                if (_drive != null && !_drive.Connected)
+                    await Connect();
             }
             else if (!_closing)
             {
