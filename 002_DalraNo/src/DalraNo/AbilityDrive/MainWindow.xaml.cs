@@ -57,6 +57,7 @@ namespace DalraNo.AbilityDrive
         public MainWindow()
         {
             InitializeComponent();
+            GazeDelay.SetGazeSlow(ModeButton, true);
             Loaded += MainWindow_Loaded;
             Closing += MainWindow_Closing;
         }
@@ -135,7 +136,6 @@ namespace DalraNo.AbilityDrive
 
             BuildDriveButtons();
             ModeButton.Visibility = _settings.ShowMode == Visibility.Visible ? Visibility.Visible : Visibility.Collapsed;
-            GazeDelay.SetGazeSlow(ModeButton, true);
 
             var touchOnly = _settings.SettingsButtonActivation == SettingsButtonActivation.TouchOnly;
             GazeDelay.SetGazeSlow(SettingsButton, !touchOnly);
