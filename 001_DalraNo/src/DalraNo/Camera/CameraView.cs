@@ -39,6 +39,15 @@ namespace DalraNo.Camera
             }
 
             camera = new DirectShowCamera(cameras[index], this);
+
+            // The other devices of the list are not used
+            foreach (DsDevice device in cameras)
+            {
+                if (!ReferenceEquals(device, cameras[index]))
+                {
+                    device.Dispose();
+                }
+            }
         }
 
         public string DeviceName { get { return camera.DeviceName; } }

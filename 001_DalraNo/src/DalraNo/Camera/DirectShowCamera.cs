@@ -57,6 +57,8 @@ namespace DalraNo.Camera
         {
             return await Task.Run(() =>
             {
+                // A graph left by an Open that failed is released before the next one is made.
+                if (_filterGraph != null) Marshal.ReleaseComObject(_filterGraph);
                 _filterGraph = new FilterGraphNoThread() as IGraphBuilder;
                 var capGraph = new CaptureGraphBuilder2() as ICaptureGraphBuilder2;
 
@@ -67,6 +69,7 @@ namespace DalraNo.Camera
                 catch (COMException e)
                 {
                     Logger.Warn(e, "Open " + _cameraDevice.Name + " SetFiltergraph Exception: " + e.Message);
+                    Marshal.ReleaseComObject(capGraph);
                     return false;
                 }
 
@@ -74,6 +77,7 @@ namespace DalraNo.Camera
                 if (captureFilter == null)
                 {
                     Logger.Warn("Open " + _cameraDevice.Name + " AddFilterByDevicePath null");
+                    Marshal.ReleaseComObject(capGraph);
                     return false;
                 }
 
@@ -128,7 +132,10 @@ namespace DalraNo.Camera
 
                     if (rotatingFilter != null)
                     {
-                        ((ISettingsInterface)rotatingFilter).SetParameter(Marshal.StringToHGlobalAnsi("rotationmode"), Marshal.StringToHGlobalAnsi("1"));
+                        IntPtr rotationMode = Marshal.StringToHGlobalAnsi("rotationmode"), rotationValue = Marshal.StringToHGlobalAnsi("1");
+                        ((ISettingsInterface)rotatingFilter).SetParameter(rotationMode, rotationValue);
+                        Marshal.FreeHGlobal(rotationMode);
+                        Marshal.FreeHGlobal(rotationValue);
                         _filterGraph.AddFilter(rotatingFilter, "Rotate Filter");
                         // Width and height are swapped so NativeSize describes the rotated output.
                         // For example, a 720x1280 capture is reported as 1280x720.
@@ -138,15 +145,13 @@ namespace DalraNo.Camera
 
                 if (captureFilter is IAMCameraControl cameraControl)
                 {
-                    cameraControl.GetRange(CameraControlProperty.Pan, out int panMinimum, out int panMaximum, out int panSteppingDelta, out int panDefault, out CameraControlFlags panControlFlags);
-                    // A zero minimum is treated as "pan not supported". A device whose real pan
-                    // range starts at 0 is therefore reported as unsupported.
-                    if (panMinimum != 0)
+                    // A failed GetRange means "pan not supported"; a range may start at 0.
+                    if (cameraControl.GetRange(CameraControlProperty.Pan, out int panMinimum, out int panMaximum, out int panSteppingDelta, out int panDefault, out CameraControlFlags panControlFlags) == S_OK)
                     {
                         Logger.Trace($"CameraControl.Pan GetRange {panMinimum} {panMaximum} {panSteppingDelta} {panDefault}");
 
                         // Pan is forced to 90 only for See3CAM_130 devices, and only when they
-                        // report a nonzero pan minimum.
+                        // report a pan range.
                         if (_cameraDevice.Name.Contains("See3CAM_130"))
                         {
                             int panSetting = 90;
@@ -159,9 +164,8 @@ namespace DalraNo.Camera
                         Logger.Trace("CameraControl.Pan not supported for " + _cameraDevice.Name);
                     }
 
-                    cameraControl.GetRange(CameraControlProperty.Focus, out int focusMinimum, out int focusMaximum, out int focusSteppingDelta, out int focusDefault, out CameraControlFlags focusControlFlags);
-                    // As with pan, a zero minimum is read as "focus not supported".
-                    if (focusMinimum != 0)
+                    // As with pan, a failed GetRange is read as "focus not supported".
+                    if (cameraControl.GetRange(CameraControlProperty.Focus, out int focusMinimum, out int focusMaximum, out int focusSteppingDelta, out int focusDefault, out CameraControlFlags focusControlFlags) == S_OK)
                     {
                         Logger.Trace($"CameraControl.Focus GetRange {focusMinimum} {focusMaximum} {focusSteppingDelta} {focusDefault}");
 
@@ -190,6 +194,7 @@ namespace DalraNo.Camera
                 if (videoMixingRenderer9 == null)
                 {
                     Logger.Warn("Open " + _cameraDevice.Name + " CreateVideoMixingRenderer9 null");
+                    Marshal.ReleaseComObject(capGraph);
                     return false;
                 }
 
@@ -203,11 +208,10 @@ namespace DalraNo.Camera
                 catch (COMException e)
                 {
                     Logger.Warn(e, "Open " + _cameraDevice.Name + " RenderStream Exception: " + e.Message);
+                    Marshal.ReleaseComObject(capGraph);
                     return false;
                 }
 
-                // capGraph is released only on success. Earlier return paths leave it to the
-                // runtime.
                 Marshal.ReleaseComObject(capGraph);
                 // A non-null _mediaControl marks the camera as opened. Play, Stop and Close all
                 // check it.
@@ -248,8 +252,8 @@ namespace DalraNo.Camera
                     }
                     
                     // Post-increment: the delay grows 500, 1000, 1500 ms across three retries
-                    // before giving up. playRetry is left at 4 after giving up. It is reset only
-                    // on success, so later Play calls get no further retries.
+                    // before giving up. It is reset on giving up as on success, so a later Play
+                    // call gets a full set of retries.
                     if (playRetry++ < MaxPlayRetry)
                     {
                         // Thread.Sleep blocks the pool thread that Play started this on.
@@ -266,6 +270,7 @@ namespace DalraNo.Camera
                         Logger.Info("Play " + _cameraDevice.Name + " ERROR_NO_SYSTEM_RESOURCE, MaxPlayRetry reached");
                     }
 
+                    playRetry = 0;
                     return false;
                 }
                 else if (hr == ERROR_GEN_FAILURE)
@@ -386,9 +391,8 @@ namespace DalraNo.Camera
                 }
                 Logger.Trace("Stop _mediaControl.GetState() Loop Stopped");
 
-                // If the timeout already cancelled the task, SetResult throws
-                // InvalidOperationException inside this unobserved task.
-                tcs.SetResult(state == FilterState.Stopped);
+                // The timeout may already have cancelled the task.
+                tcs.TrySetResult(state == FilterState.Stopped);
             });
 
             Logger.Trace("Stop Return TCS Task");
@@ -396,8 +400,8 @@ namespace DalraNo.Camera
         }
 
         /// <summary>
-        /// Stops the graph and then releases it in the background. Returns true before the release
-        /// finishes, so a Play call right after Close can still see the old _mediaControl.
+        /// Stops the graph and then releases it in the background. Returns true once the release
+        /// has finished, so a Play call right after Close opens a new graph.
         /// </summary>
         internal async Task<bool> Close()
         {
@@ -419,7 +423,7 @@ namespace DalraNo.Camera
                 Logger.Debug("Stop cancelled due to timeout");
             }
 
-            _ = Task.Run(() =>
+            await Task.Run(() =>
             {
                 Logger.Trace("Close Releasing MediaControl for " + _cameraDevice.Name);
                 if (_mediaControl != null)
@@ -581,11 +585,9 @@ namespace DalraNo.Camera
                             captureFormats.Add((size, codec, fps));
                         }
                     }
-
-                    // The media type is freed only inside this branch. Entries with a zero header
-                    // size or bit count are not freed here.
-                    DsUtils.FreeAMMediaType(cmt);
                 }
+
+                DsUtils.FreeAMMediaType(cmt);
             }
 
             Marshal.FreeCoTaskMem(pscc);
@@ -650,12 +652,12 @@ namespace DalraNo.Camera
                             Logger.Debug($"{DeviceName} Selecting {settings.Item1.Width} {settings.Item2} {settings.Item3}");
                             break;
                         }
-
-                        DsUtils.FreeAMMediaType(cmt);
-                        // Setting cmt to null after freeing keeps the finally block from freeing
-                        // it twice. A null cmt after the loop also means no match was found.
-                        cmt = null;
                     }
+
+                    DsUtils.FreeAMMediaType(cmt);
+                    // Setting cmt to null after freeing keeps the finally block from freeing
+                    // it twice. A null cmt after the loop also means no match was found.
+                    cmt = null;
                 }
 
                 if (cmt == null)
