@@ -30,6 +30,9 @@ namespace DalraNo.Tests
             {
                 DalraNo.IDrive.Properties.Settings.Default.ADWTAddress = "127.0.0.1";
                 DalraNo.IDrive.Properties.Settings.Default.ADWTPort = ((IPEndPoint)listener.Client.LocalEndPoint).Port;
+                // With no handler subscribed, Initialize still connects.
+                using (var quiet = new ADWTDrive())
+                    Assert.True(await quiet.Initialize());
                 var error = new TaskCompletionSource<bool>();
                 drive.CommunicationsError += (s, e) => error.TrySetResult(true);
                 drive.ConnectionClosed += (s, e) => { };

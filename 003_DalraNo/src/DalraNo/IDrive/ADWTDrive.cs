@@ -30,10 +30,14 @@ namespace DalraNo.IDrive
 		/// </summary>
 		private void OnResendTick(object state)
 		{
-			// Nothing is resent until one command has gone out successfully.
-			if (_lastCommand != null)
+			// Nothing is resent until one command has gone out successfully. The lock keeps a
+			// command sent meanwhile from being followed, and replaced, by this resend.
+			lock (_sendLock)
 			{
-				SendUdpCommand(_lastCommand);
+				if (_lastCommand != null)
+				{
+					SendUdpCommand(_lastCommand);
+				}
 			}
 		}
 
@@ -43,29 +47,32 @@ namespace DalraNo.IDrive
 		/// </summary>
 		private bool SendUdpCommand(string command)
 		{
-			var commandArray = Encoding.UTF8.GetBytes(command);
-			// Before Initialize or after Dispose the client is null, so the length is null, the
-			// comparison fails and the call reports a disconnect.
-			var commandLength = _udpClient?.Send(commandArray, commandArray.Length);
-
-			_connected = (commandLength == commandArray.Length);
-
-			if (!_connected)
+			lock (_sendLock)
 			{
-				// The error events are raised on the thread pool, so the caller's send path is not
-				// blocked by handlers.
-				Task.Run(() =>
+				var commandArray = Encoding.UTF8.GetBytes(command);
+				// Before Initialize or after Dispose the client is null, so the length is null, the
+				// comparison fails and the call reports a disconnect.
+				var commandLength = _udpClient?.Send(commandArray, commandArray.Length);
+
+				_connected = (commandLength == commandArray.Length);
+
+				if (!_connected)
 				{
-					CommunicationsError.Invoke(this, null);
-					ConnectionClosed.Invoke(this, null);
-				});
-			}
-			else
-			{
-				_lastCommand = command;
-			}
+					// The error events are raised on the thread pool, so the caller's send path is not
+					// blocked by handlers.
+					Task.Run(() =>
+					{
+						CommunicationsError?.Invoke(this, null);
+						ConnectionClosed?.Invoke(this, null);
+					});
+				}
+				else
+				{
+					_lastCommand = command;
+				}
 
-			return _connected;
+				return _connected;
+			}
 		}
 
 		public bool Forward()
@@ -93,7 +100,7 @@ namespace DalraNo.IDrive
 			_connected = true;
 			await Task.Run(() =>
 			{
-				ConnectionOpened.Invoke(this, null);
+				ConnectionOpened?.Invoke(this, null);
 			});
 
 			return true;
@@ -139,5 +146,6 @@ namespace DalraNo.IDrive
 		private Timer _resendTimer;
 		private bool _connected;
 		private string _lastCommand;
+		private readonly object _sendLock = new object();
 	}
 }

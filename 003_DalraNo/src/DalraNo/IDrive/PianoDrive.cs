@@ -21,6 +21,7 @@ namespace DalraNo.IDrive
 		public void Dispose()
 		{
 			woe.Stop();
+			woe.Dispose();
 		}
 
 		public bool Forward()
@@ -56,7 +57,7 @@ namespace DalraNo.IDrive
 		{
 			await Task.Run(() =>
 			{
-				ConnectionOpened.Invoke(this, null);
+				ConnectionOpened?.Invoke(this, null);
 			});
 
 			return true;

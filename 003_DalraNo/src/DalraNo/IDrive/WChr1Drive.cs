@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +19,7 @@ namespace DalraNo.IDrive
         private ReflectaClient _reflecta;
         private dynamic _wchr1;
         private Timer _keepAliveTimer;
+        private Timer _modeTimer;
 
         /// <summary>
         /// Returns true only after a board exposing a wchr1 interface is found and adopted. It
@@ -45,7 +47,16 @@ namespace DalraNo.IDrive
                     return false;
                 }
                 Logger.Trace($"Interrogating port {comName}");
-                var ret = await reflecta.DetectInterfaces();
+                Dictionary<string, ReflectaInterfaceBase> ret;
+                try
+                {
+                    ret = await reflecta.DetectInterfaces();
+                }
+                catch
+                {
+                    reflecta.Dispose();
+                    throw;
+                }
                 if (ret == null)
                 {
                     Logger.Trace("No reflecta interfaces found");
@@ -73,10 +84,10 @@ namespace DalraNo.IDrive
                 return false;
             }
             // Connected is cleared before subscribers get the message, so handlers already see the
-            // disconnected state.
+            // disconnected state; the field is set so that only this message is raised.
             _reflecta.ConnectionClosed += (_, e) =>
             {
-                Connected = false;
+                _connected = false;
                 ConnectionClosed?.Invoke(this, new MessageEventArgs(e.Message));
             };
             _reflecta.CommunicationsError += (_, e) =>
@@ -112,6 +123,8 @@ namespace DalraNo.IDrive
             _reflecta = null;
             _keepAliveTimer?.Dispose();
             _keepAliveTimer = null;
+            _modeTimer?.Dispose();
+            _modeTimer = null;
         }
 
         /// <summary>
@@ -182,8 +195,10 @@ namespace DalraNo.IDrive
             if (_wchr1 != null)
             {
                 _wchr1.mode();
-                // This is a one-shot timer: it sends stop 250 ms after mode and never repeats.
-                new Timer((_) => { _wchr1.stop(); }, null, 250, Timeout.Infinite);
+                // This is a one-shot timer: it sends stop 250 ms after mode and never repeats. It is
+                // kept in a field so that it is not collected before it fires.
+                _modeTimer?.Dispose();
+                _modeTimer = new Timer((_) => { _wchr1.stop(); }, null, 250, Timeout.Infinite);
                 return true;
             }
             else
