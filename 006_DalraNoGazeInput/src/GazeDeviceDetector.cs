@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace DalraNo.GazeInput
 {
@@ -69,6 +70,7 @@ namespace DalraNo.GazeInput
                 {
                     if (!IsAvailable(gazeDevice))
                     {
+                        gazeDevice.Dispose();
                         gazeDevice = null;
                     }
                 }
@@ -119,11 +121,9 @@ namespace DalraNo.GazeInput
                                                     if (!(_iDeviceCache is NoGazeDevice))
                                                     {
                                                         Logger.Warn("No Eye Tracker Detected");
-                                                        // BeginInvoke runs handlers on a pool thread, so
-                                                        // subscribers must marshal UI work themselves, and
-                                                        // multicast delegates with more than one handler
-                                                        // throw here.
-                                                        DeviceUnavailable?.BeginInvoke(gazeDevice, null, null, null);
+                                                        // Handlers run on a pool thread, so subscribers
+                                                        // must marshal UI work themselves.
+                                                        Task.Run(() => DeviceUnavailable?.Invoke(gazeDevice, null));
                                                     }
                                                 }
                                             }
@@ -160,12 +160,18 @@ namespace DalraNo.GazeInput
                 }
                 else
                 {
-                    // A device that fails to connect is disposed but still cached and returned.
+                    // A device that fails to connect is disposed and replaced by no device.
                     gazeDevice.Dispose();
+                    gazeDevice.GazeError -= DeviceError;
+                    gazeDevice = new NoGazeDevice();
+                    if (!(_iDeviceCache is NoGazeDevice))
+                    {
+                        Task.Run(() => DeviceUnavailable?.Invoke(gazeDevice, null));
+                    }
                 }
                 if (!(gazeDevice is NoGazeDevice))
                 {
-                    DeviceAdded?.BeginInvoke(gazeDevice, null, null, null);
+                    Task.Run(() => DeviceAdded?.Invoke(gazeDevice, null));
                 }
                 gazeDevice.GazeError -= DeviceError;
             }

@@ -39,6 +39,9 @@ namespace DalraNo.GazeInput
         [DllImport("winmm.dll", EntryPoint = "timeBeginPeriod")]
         static extern void TimeBeginPeriod(int t);
 
+        [DllImport("winmm.dll", EntryPoint = "timeEndPeriod")]
+        static extern void TimeEndPeriod(int t);
+
         public EyeDetectionStatus EyeDetectionStatus
         {
             get { return eyeDetectionStatus; }
@@ -61,7 +64,7 @@ namespace DalraNo.GazeInput
         public bool Connect()
         {
             // Raises the system timer resolution to 1 ms so short Sleep calls track the frame
-            // interval; it is never restored here.
+            // interval; Dispose restores it.
             TimeBeginPeriod(1);
 
             _ReadEngineCallbacksThread = new System.Threading.Thread(ReadEngineCallbacks)
@@ -71,9 +74,7 @@ namespace DalraNo.GazeInput
                 Priority = System.Threading.ThreadPriority.Highest
             };
             _ReadEngineCallbacksThread.Start();
-            // Returns false even though the reader thread has started, so the detector treats this
-            // device as not connected.
-            return false;
+            return true;
         }
         private void ReadEngineCallbacks()
         {
@@ -92,7 +93,7 @@ namespace DalraNo.GazeInput
                     var gazeEventArgs = new GazeEventArgs(
                         x * System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width / 100, 
                         y * System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height / 100, 
-                        Environment.TickCount, 
+                        Constants.CurrentTimeStamp(), 
                         false, 
                         eyeDetectionStatus);
                     
@@ -100,8 +101,8 @@ namespace DalraNo.GazeInput
                 }
                 else
                 {
-                    // During a blink, NaN coordinates with a Unix-style timestamp still produce an
-                    // event so consumers see loss of eyes.
+                    // During a blink, NaN coordinates still produce an event so consumers see loss of
+                    // eyes.
                     GazePoint?.Invoke(this, new GazeEventArgs(double.NaN, double.NaN, Constants.CurrentTimeStamp(), false, eyeDetectionStatus));
                 }
                 System.Threading.Thread.Sleep(sleepMilliseconds);
@@ -186,6 +187,7 @@ namespace DalraNo.GazeInput
         public void Dispose()
         {
             _disposed = true;
+            if (_ReadEngineCallbacksThread != null) TimeEndPeriod(1);
             GC.SuppressFinalize(this);
         }
     }

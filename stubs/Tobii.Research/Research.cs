@@ -25,6 +25,7 @@ namespace Tobii.Research
 
     public class GazePoint
     {
+        public Validity Validity { get; set; }
         public NormalizedPoint2D PositionOnDisplayArea { get; set; }
     }
 

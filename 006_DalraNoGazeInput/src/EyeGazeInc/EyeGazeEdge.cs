@@ -100,6 +100,7 @@ namespace DalraNo.GazeInput.EyeGazeInc
                     {
                         Logger.Debug("bEgErrorRegisterCallback failed");
                         GazeError?.Invoke(this, new NotFoundEventArgs("bEgErrorRegisterCallback failed"));
+                        NativeMethods.EgExit(pStEgControl);
                         return false;
                     }
 
@@ -109,6 +110,7 @@ namespace DalraNo.GazeInput.EyeGazeInc
                     {
                         Logger.Debug($"EgGetConfig {result}");
                         GazeError?.Invoke(this, new NotFoundEventArgs($"EyeGazeEdge.EgGetConfig {result}"));
+                        NativeMethods.EgExit(pStEgControl);
                         return false;
                     }
 
@@ -307,6 +309,8 @@ namespace DalraNo.GazeInput.EyeGazeInc
 
         public void Dispose()
         {
+            // A second Dispose must not free the buffers again.
+            if(_disposed) return;
             // Set first so the reader loop exits before the native memory it reads is freed below.
             _disposed = true;
             EyeDetectionStatus = EyeDetectionStatus.NoEyes;

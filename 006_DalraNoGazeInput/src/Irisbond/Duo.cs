@@ -108,24 +108,24 @@ namespace DalraNo.GazeInput.Irisbond
 			Logger.Trace("Calling start()");
 			var status = DuoNativeMethods.start();
 			// Each failing start status maps to its own DeviceStatus, and most raise GazeError
-			// asynchronously through BeginInvoke. NO_CAMERA only logs, and an unknown status
+			// asynchronously on a pool thread. NO_CAMERA only logs, and an unknown status
 			// raises it synchronously.
 			switch (status)
 			{
 				case Enums.START_STATUS.CAMERA_ERROR:
 					DeviceStatus = DeviceStatus.ConnectionError;
 					Logger.Warn("start() CAMERA_ERROR");
-					GazeError?.BeginInvoke(this, new MessageEventArgs("CAMERA_ERROR"), null, null);
+					Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("CAMERA_ERROR")));
 					break;
 				case Enums.START_STATUS.CAMERA_IN_USE:
 					DeviceStatus = DeviceStatus.TrackingUnavailable;
 					Logger.Warn("start() CAMERA_IN_USE");
-					GazeError?.BeginInvoke(this, new MessageEventArgs("CAMERA_IN_USE"), null, null);
+					Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("CAMERA_IN_USE")));
 					break;
 				case Enums.START_STATUS.INVALID_LICENSE:
 					DeviceStatus = DeviceStatus.InvalidLicense;
 					Logger.Warn("start() INVALID_LICENSE");
-					GazeError?.BeginInvoke(this, new MessageEventArgs("INVALID_LICENSE"), null, null);
+					Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("INVALID_LICENSE")));
 					break;
 				case Enums.START_STATUS.NO_CAMERA:
 					DeviceStatus = DeviceStatus.NotAvailable;
@@ -134,7 +134,7 @@ namespace DalraNo.GazeInput.Irisbond
 				case Enums.START_STATUS.QT_GUI_ERROR:
 					DeviceStatus = DeviceStatus.UnknownError;
 					Logger.Warn("start() QT_GUI_ERROR");
-					GazeError?.BeginInvoke(this, new MessageEventArgs("QT_GUI_ERROR"), null, null);
+					Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("QT_GUI_ERROR")));
 					break;
 				case Enums.START_STATUS.START_OK:
 					DeviceStatus = DeviceStatus.Tracking;
@@ -143,12 +143,12 @@ namespace DalraNo.GazeInput.Irisbond
 				case Enums.START_STATUS.INVALID_LICENSE_NO_INTERNET:
 					DeviceStatus = DeviceStatus.InvalidLicense;
 					Logger.Warn("start() INVALID_LICENSE_NO_INTERNET");
-					GazeError?.BeginInvoke(this, new MessageEventArgs("INVALID_LICENSE_NO_INTERNET"), null, null);
+					Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("INVALID_LICENSE_NO_INTERNET")));
 					break;
 				case Enums.START_STATUS.HIRU_NEEDS_UPDATE:
 					DeviceStatus = DeviceStatus.NeedsUpdate;
 					Logger.Warn("start() HIRU_NEEDS_UPDATE");
-					GazeError?.BeginInvoke(this, new MessageEventArgs("HIRU_NEEDS_UPDATE"), null, null);
+					Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("HIRU_NEEDS_UPDATE")));
 					break;
 				default:
 					DeviceStatus = DeviceStatus.NotAvailable;
@@ -294,9 +294,9 @@ namespace DalraNo.GazeInput.Irisbond
 				 bool canceled)
 		{
 			Logger.Trace("Calibration ended.");
-			// Completes with true whatever the error values are and even when canceled is set. A
+			// Completes with true whatever the error values are, unless canceled is set. A
 			// second result for the same source would throw.
-			calibrationTaskCompletionSource.SetResult(true);
+			calibrationTaskCompletionSource.SetResult(!canceled);
 		}
 
 		public void Dispose()

@@ -111,19 +111,19 @@ namespace DalraNo.GazeInput.Irisbond
                 case START_STATUS.CAMERA_ERROR:
                     DeviceStatus = DeviceStatus.ConnectionError;
                     Logger.Warn("start() CAMERA_ERROR");
-                    // BeginInvoke raises these errors asynchronously. This is unlike the NotFound
-                    // and unknown-status cases, which are raised synchronously.
-                    GazeError?.BeginInvoke(this, new MessageEventArgs("CAMERA_ERROR"), null, null);
+                    // These errors are raised asynchronously on a pool thread. This is unlike the
+                    // NotFound and unknown-status cases, which are raised synchronously.
+                    Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("CAMERA_ERROR")));
                     break;
                 case START_STATUS.CAMERA_IN_USE:
                     DeviceStatus = DeviceStatus.TrackingUnavailable;
                     Logger.Warn("start() CAMERA_IN_USE");
-                    GazeError?.BeginInvoke(this, new MessageEventArgs("CAMERA_IN_USE"), null, null);
+                    Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("CAMERA_IN_USE")));
                     break;
                 case START_STATUS.INVALID_LICENSE:
                     DeviceStatus = DeviceStatus.InvalidLicense;
                     Logger.Warn("start() INVALID_LICENSE");
-                    GazeError?.BeginInvoke(this, new MessageEventArgs("INVALID_LICENSE"), null, null);
+                    Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("INVALID_LICENSE")));
                     break;
                 // NO_CAMERA is treated as absence rather than an error, so no GazeError is raised.
                 case START_STATUS.NO_CAMERA:
@@ -133,7 +133,7 @@ namespace DalraNo.GazeInput.Irisbond
                 case START_STATUS.QT_GUI_ERROR:
                     DeviceStatus = DeviceStatus.UnknownError;
                     Logger.Warn("start() QT_GUI_ERROR");
-                    GazeError?.BeginInvoke(this, new MessageEventArgs("QT_GUI_ERROR"), null, null);
+                    Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("QT_GUI_ERROR")));
                     break;
                 case START_STATUS.START_OK:
                     DeviceStatus = DeviceStatus.Tracking;
@@ -142,12 +142,12 @@ namespace DalraNo.GazeInput.Irisbond
                 case START_STATUS.INVALID_LICENSE_NO_INTERNET:
                     DeviceStatus = DeviceStatus.InvalidLicense;
                     Logger.Warn("start() INVALID_LICENSE_NO_INTERNET");
-                    GazeError?.BeginInvoke(this, new MessageEventArgs("INVALID_LICENSE_NO_INTERNET"), null, null);
+                    Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("INVALID_LICENSE_NO_INTERNET")));
                     break;
                 case START_STATUS.HIRU_NEEDS_UPDATE:
                     DeviceStatus = DeviceStatus.NeedsUpdate;
                     Logger.Warn("start() HIRU_NEEDS_UPDATE");
-                    GazeError?.BeginInvoke(this, new MessageEventArgs("HIRU_NEEDS_UPDATE"), null, null);
+                    Task.Run(() => GazeError?.Invoke(this, new MessageEventArgs("HIRU_NEEDS_UPDATE")));
                     break;
                 default:
                     DeviceStatus = DeviceStatus.NotAvailable;
@@ -341,9 +341,9 @@ namespace DalraNo.GazeInput.Irisbond
 		public void OnCalibrationResults(double leftPrecisionError, double leftAccuracyError, double rightPrecisionError, double rightAccuracyError, double combinedPrecisionError, double combinedAccuracyError, bool canceled)
 		{
 			Logger.Trace("Calibration ended.");
-			// The result is always true, even when the native side reports the calibration was
-			// cancelled. SetResult throws if results arrive twice for the same calibration.
-			calibrationTaskCompletionSource.SetResult(true);
+			// The result is false when the native side reports the calibration was cancelled.
+			// SetResult throws if results arrive twice for the same calibration.
+			calibrationTaskCompletionSource.SetResult(!canceled);
 		}
 
 		public void Dispose()

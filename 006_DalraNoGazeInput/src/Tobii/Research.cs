@@ -90,8 +90,8 @@ namespace DalraNo.GazeInput.Tobii
 			}
 			else
 			{
-				// Every successful Connect adds another subscription to the tracker handed back by
-				// Initialize.
+				// A second Connect keeps a single subscription to the tracker.
+				_eyeTracker.GazeDataReceived -= _eyeTracker_GazeDataReceived;
 				_eyeTracker.GazeDataReceived += _eyeTracker_GazeDataReceived;
 				return true;
 			}
@@ -100,22 +100,22 @@ namespace DalraNo.GazeInput.Tobii
 		private void _eyeTracker_GazeDataReceived(object sender, GazeDataEventArgs edea)
 		{
 			double x, y;
-			// Both pupils valid gives the mean of the two display-area points, for example X 0.4
-			// and 0.6 giving 0.5.
-			if (edea.LeftEye.Pupil.Validity == Validity.Valid && edea.RightEye.Pupil.Validity == Validity.Valid)
+			// Both gaze points valid gives the mean of the two display-area points, for example X
+			// 0.4 and 0.6 giving 0.5.
+			if (edea.LeftEye.GazePoint.Validity == Validity.Valid && edea.RightEye.GazePoint.Validity == Validity.Valid)
 			{
 				// The field is written directly, so changes made here are not traced.
 				eyeDetectionStatus = EyeDetectionStatus.TwoEyes;
 				x = (edea.LeftEye.GazePoint.PositionOnDisplayArea.X + edea.RightEye.GazePoint.PositionOnDisplayArea.X) / 2;
 				y = (edea.LeftEye.GazePoint.PositionOnDisplayArea.Y + edea.RightEye.GazePoint.PositionOnDisplayArea.Y) / 2;
 			}
-			else if (edea.LeftEye.Pupil.Validity == Validity.Valid)
+			else if (edea.LeftEye.GazePoint.Validity == Validity.Valid)
 			{
 				eyeDetectionStatus = EyeDetectionStatus.OneEye;
 				x = edea.LeftEye.GazePoint.PositionOnDisplayArea.X;
 				y = edea.LeftEye.GazePoint.PositionOnDisplayArea.Y;
 			}
-			else if (edea.RightEye.Pupil.Validity == Validity.Valid)
+			else if (edea.RightEye.GazePoint.Validity == Validity.Valid)
 			{
 				eyeDetectionStatus = EyeDetectionStatus.OneEye;
 				x = edea.RightEye.GazePoint.PositionOnDisplayArea.X;
@@ -124,9 +124,8 @@ namespace DalraNo.GazeInput.Tobii
 			else
 			{
 				eyeDetectionStatus = EyeDetectionStatus.NoEyes;
-				// With no valid eye the sample skips the filter and uses local clock ticks as its
-				// timestamp.
-				GazePoint?.Invoke(this, new GazeEventArgs(double.NaN, double.NaN, DateTime.Now.Ticks, false, eyeDetectionStatus));
+				// With no valid eye the sample skips the filter.
+				GazePoint?.Invoke(this, new GazeEventArgs(double.NaN, double.NaN, edea.DeviceTimeStamp, false, eyeDetectionStatus));
 				return;
 			}
 			var ge = _filter.Update(new GazeEventArgs(x, y, edea.DeviceTimeStamp, false, eyeDetectionStatus));
@@ -149,8 +148,8 @@ namespace DalraNo.GazeInput.Tobii
 		private bool Initialize()
 		{
 			if (_disposed) return false;
-			// Each call searches again and replaces the current tracker with the first one found;
-			// there is no caching between calls.
+			// Once found, the tracker is kept; until then each call searches again.
+			if (_eyeTracker != null) return true;
 			_eyeTracker = EyeTrackingOperations.FindAllEyeTrackers().FirstOrDefault();
 			if (_eyeTracker == null)
 			{
