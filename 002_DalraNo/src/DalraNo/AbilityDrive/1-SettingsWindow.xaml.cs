@@ -284,6 +284,7 @@ namespace DalraNo.AbilityDrive
             // Removes the handler so a stopped timer holds no reference back to this window.
             _statusTimer.Tick -= SetStatus;
             _statusTimer.IsEnabled = false;
+            GazePointer.GazePointer.Error -= Gp_Error;
             _gp?.Dispose();
             Owner.IsEnabled = true; // Cannot do this through GazeAware
         }
@@ -381,6 +382,7 @@ namespace DalraNo.AbilityDrive
             if (!success)
             {
                 MessageBox.Show(this, DalraNo.Localization.Resources.SettingsPleaseCalibrate,DalraNo.Localization.Resources.SettingsUnableToCalibrate, MessageBoxButton.OK, MessageBoxImage.Warning);
+                CalibrateButton.IsEnabled = true;
             }
             else
             {

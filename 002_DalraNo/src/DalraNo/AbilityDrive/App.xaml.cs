@@ -60,17 +60,17 @@ namespace DalraNo.AbilityDrive {
 		private static System.Diagnostics.PerformanceCounter _cpuCounter;
 		private static System.Diagnostics.PerformanceCounter _ramCounter;
 
-		//using a volatile int to track the number of inputs and process to calculate APM
-		public static void ActionTaken() => _actionTaken++;
-		private static volatile int _actionTaken;
+		//using an int changed through Interlocked to track the number of inputs and process to calculate APM
+		public static void ActionTaken() => Interlocked.Increment(ref _actionTaken);
+		private static int _actionTaken;
 
 		static double CalculateAPM() {
 			// Actions per minute since the previous call: 15 actions over 10 seconds gives 60 * 15
 			// / 10 = 90. The count and start time are reset together, so each call covers only the
 			// interval since the one before.
-			var apm = (60 * _actionTaken) / (DateTime.Now - _apmStartTime).TotalSeconds;
-			//reset the counter and timestamp
-			_actionTaken = 0; _apmStartTime = DateTime.Now;
+			//read and reset the counter at once, then the timestamp
+			var apm = (60 * Interlocked.Exchange(ref _actionTaken, 0)) / (DateTime.Now - _apmStartTime).TotalSeconds;
+			_apmStartTime = DateTime.Now;
 
 			return apm;
 		}
