@@ -7,7 +7,7 @@ using System.Windows.Threading;
 namespace DalraNo.Reliability
 {
    /// <summary>
-   /// Interaction logic for CrashDialog.xaml
+   /// Interaction logic for CloseDialog.xaml
    /// </summary>
    public partial class CloseDialog : Window
    {
@@ -25,7 +25,7 @@ namespace DalraNo.Reliability
       {
          _app = app;
          InitializeComponent();
-         Logger.Debug("CrashDiaglog Activated");
+         Logger.Debug("CloseDialog Activated");
 
          // The dialog closes itself after 20 seconds, whether or not the user presses the button.
          _closeTimer = new DispatcherTimer( TimeSpan.FromSeconds(20), DispatcherPriority.Normal, new EventHandler(Close), Dispatcher);
