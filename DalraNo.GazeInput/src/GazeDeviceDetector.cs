@@ -14,7 +14,7 @@ namespace DalraNo.GazeInput
         public static event EventHandler DeviceUnavailable;
         public static event EventHandler<MessageEventArgs> DeviceError;
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private static IGazeDevice _iDeviceCache;
+        private static IGazeDevice _deviceCache;
 
         private static bool IsAvailable(IGazeDevice gazeDevice)
         {
@@ -32,10 +32,10 @@ namespace DalraNo.GazeInput
         public static IGazeDevice FindGazeDevice()
         {
             // A cached NoGazeDevice is never available, so each call probes the hardware again.
-            if (_iDeviceCache != null && IsAvailable(_iDeviceCache))
+            if (_deviceCache != null && IsAvailable(_deviceCache))
             {
-                Logger.Info(_iDeviceCache.Information);
-                return _iDeviceCache;
+                Logger.Info(_deviceCache.Information);
+                return _deviceCache;
             }
             IGazeDevice gazeDevice = null;
             // The saved device name is tried first; an unknown name or unavailable device falls
@@ -118,7 +118,7 @@ namespace DalraNo.GazeInput
                                                     gazeDevice = new NoGazeDevice();
                                                     // Warns and raises DeviceUnavailable only on the
                                                     // change to no device, not on every failed retry.
-                                                    if (!(_iDeviceCache is NoGazeDevice))
+                                                    if (!(_deviceCache is NoGazeDevice))
                                                     {
                                                         Logger.Warn("No Eye Tracker Detected");
                                                         // Handlers run on a pool thread, so subscribers
@@ -144,11 +144,11 @@ namespace DalraNo.GazeInput
                 if (gazeDevice.Connect())
                 {
                     gazeDevice.GazePoint += Metrics.Measure.Tick;
-                    var tType = gazeDevice.GetType();
+                    var type = gazeDevice.GetType();
                     // Drops the first two namespace segments, e.g.
                     // DalraNo.GazeInput.Tobii.StreamEngine becomes "Tobii.StreamEngine", matching
                     // the switch keys above.
-                    var className = tType.Namespace.Split('.').Skip(2).Append(tType.Name).Aggregate((c, n) => c + "." + n);
+                    var className = type.Namespace.Split('.').Skip(2).Append(type.Name).Aggregate((c, n) => c + "." + n);
                     Properties.Settings.Default.GazeDevice = className;
                     try {
                         // A settings save failure is only logged; the device still counts as
@@ -164,7 +164,7 @@ namespace DalraNo.GazeInput
                     gazeDevice.Dispose();
                     gazeDevice.GazeError -= DeviceError;
                     gazeDevice = new NoGazeDevice();
-                    if (!(_iDeviceCache is NoGazeDevice))
+                    if (!(_deviceCache is NoGazeDevice))
                     {
                         Task.Run(() => DeviceUnavailable?.Invoke(gazeDevice, null));
                     }
@@ -175,7 +175,7 @@ namespace DalraNo.GazeInput
                 }
                 gazeDevice.GazeError -= DeviceError;
             }
-            _iDeviceCache = gazeDevice;
+            _deviceCache = gazeDevice;
             return gazeDevice;
         }
     }

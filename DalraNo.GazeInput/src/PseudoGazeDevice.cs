@@ -34,7 +34,7 @@ namespace DalraNo.GazeInput
         private DateTime _blinkEnd = DateTime.MinValue;
         private readonly Random _random = new Random();
         private bool _disposed = false;
-        private System.Threading.Thread _ReadEngineCallbacksThread;
+        private System.Threading.Thread _readEngineCallbacksThread;
 
         [DllImport("winmm.dll", EntryPoint = "timeBeginPeriod")]
         static extern void TimeBeginPeriod(int t);
@@ -67,13 +67,13 @@ namespace DalraNo.GazeInput
             // interval; Dispose restores it.
             TimeBeginPeriod(1);
 
-            _ReadEngineCallbacksThread = new System.Threading.Thread(ReadEngineCallbacks)
+            _readEngineCallbacksThread = new System.Threading.Thread(ReadEngineCallbacks)
             {
                 IsBackground = true, 
                 Name = "PseudoGazeReader", 
                 Priority = System.Threading.ThreadPriority.Highest
             };
-            _ReadEngineCallbacksThread.Start();
+            _readEngineCallbacksThread.Start();
             return true;
         }
         private void ReadEngineCallbacks()
@@ -187,7 +187,7 @@ namespace DalraNo.GazeInput
         public void Dispose()
         {
             _disposed = true;
-            if (_ReadEngineCallbacksThread != null) TimeEndPeriod(1);
+            if (_readEngineCallbacksThread != null) TimeEndPeriod(1);
             GC.SuppressFinalize(this);
         }
     }

@@ -115,7 +115,7 @@ namespace DalraNo.GazeInput.Alea
                 return false;
             }
 
-            if (!CheckResult(_api.DataStreaming((int)1)))
+            if (!CheckResult(_api.DataStreaming(1)))
             {
                 GazeError?.Invoke(this, new StartFailedEventArgs("DataStreaming"));
                 return false;
@@ -166,8 +166,7 @@ namespace DalraNo.GazeInput.Alea
                 _api = new EtApi();
             }
 
-            ApiError result;
-            if (!CheckResult(result = _api.IsOpen(out var isOpen)))
+            if (!CheckResult(_api.IsOpen(out var isOpen)))
             {
                 GazeError?.Invoke(this, new StartFailedEventArgs("IsOpen failed"));
                 DeviceStatus = DeviceStatus.NotAvailable;
@@ -238,7 +237,7 @@ namespace DalraNo.GazeInput.Alea
         /// Completes the task awaited by Calibrate. A failed save makes the calibration result
         /// false.
         /// </summary>
-        private void CalibrationDone(ref int data, bool improvmentSuggestion, IntPtr userData)
+        private void CalibrationDone(ref int data, bool improvementSuggestion, IntPtr userData)
         {
             if(!CheckResult(_api.SaveCalibration("Foo")))
                 _calibrationTaskCompletionSource.SetResult(false);

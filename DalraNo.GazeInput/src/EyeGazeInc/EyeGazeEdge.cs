@@ -18,7 +18,7 @@ namespace DalraNo.GazeInput.EyeGazeInc
         private readonly IntPtr pStEgControl;
         private readonly IntPtr pStEgConfig;
         private readonly IntPtr pStEgError;
-        private          Thread _ReadThread;
+        private          Thread _readThread;
         private          string information;
 
         public event EventHandler<GazeEventArgs>   GazePoint;
@@ -294,14 +294,14 @@ namespace DalraNo.GazeInput.EyeGazeInc
                 return false;
             }
 
-            if(_ReadThread?.IsAlive != true)
+            if(_readThread?.IsAlive != true)
             {
-                _ReadThread = new Thread(ReadEyeGazeEdgeData)
+                _readThread = new Thread(ReadEyeGazeEdgeData)
                               {
                                   IsBackground = true,
                                   Name = "EyeGazeEdgeReader"
                               };
-                _ReadThread.Start();
+                _readThread.Start();
             }
 
             return true;
@@ -316,12 +316,12 @@ namespace DalraNo.GazeInput.EyeGazeInc
             EyeDetectionStatus = EyeDetectionStatus.NoEyes;
             DeviceStatus = DeviceStatus.NotAvailable;
 
-            if(_ReadThread?.IsAlive ?? false)
+            if(_readThread?.IsAlive ?? false)
             {
                 // Join waits for the current EgGetData call to return. If that call never returns,
                 // Dispose blocks.
-                _ReadThread.Join();
-                _ReadThread = null;
+                _readThread.Join();
+                _readThread = null;
             }
 
             try

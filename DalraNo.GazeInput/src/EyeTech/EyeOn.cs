@@ -21,7 +21,7 @@ namespace DalraNo.GazeInput.EyeTech
 		private bool _disposed = false;
 		private readonly GainFilter _filter = new GainFilter();
 		private int _deviceId = 0;
-		private Thread _ReadThread;
+		private Thread _readThread;
 		private QLFrameData _frameData;
 		
 		public string Information
@@ -79,8 +79,8 @@ namespace DalraNo.GazeInput.EyeTech
 				}
 				switch (qlDeviceStatus)
 				{
-					// A native status with no named member, read as the device still starting up.
-					case (QLDeviceStatus)2:
+					// An initialized device that does not track yet is still starting up.
+					case QLDeviceStatus.QL_DEVICE_STATUS_INITIALIZED:
 						DeviceStatus = DeviceStatus.Initializing;
 						break;
 					case QLDeviceStatus.QL_DEVICE_STATUS_TRACKING:
@@ -129,10 +129,10 @@ namespace DalraNo.GazeInput.EyeTech
 				return false;
 			}
 			// Only one reader thread is created, even when Connect is called again.
-			if (_ReadThread?.IsAlive != true)
+			if (_readThread?.IsAlive != true)
 			{
-				_ReadThread = new Thread(ReadEyeGaze) { IsBackground = true, Name = "EyeOnReader" };
-				_ReadThread.Start();
+				_readThread = new Thread(ReadEyeGaze) { IsBackground = true, Name = "EyeOnReader" };
+				_readThread.Start();
 			}
 			Logger.Trace("QLDevice_Start OK");
 			return true;
@@ -253,10 +253,10 @@ namespace DalraNo.GazeInput.EyeTech
 			_disposed = true;
 			// Waits for the reader to see _disposed and leave its loop. This can take up to one
 			// frame timeout of 10000 ms.
-			if (_ReadThread?.IsAlive ?? false)
+			if (_readThread?.IsAlive ?? false)
 			{
-				_ReadThread.Join();
-				_ReadThread = null;
+				_readThread.Join();
+				_readThread = null;
 			}
 			EyeDetectionStatus = EyeDetectionStatus.NoEyes;
 			DeviceStatus = DeviceStatus.NotAvailable;

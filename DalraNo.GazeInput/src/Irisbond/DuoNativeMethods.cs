@@ -264,33 +264,25 @@ namespace DalraNo.GazeInput.Irisbond
         /// <inheritdoc cref="getHardwareNumber"/>
         internal static string getHWNumber()
         {
-            var hwnPtr = getHardwareNumber();
-            var hwn = Marshal.PtrToStringAnsi(hwnPtr);
-            return hwn;
+            return Marshal.PtrToStringAnsi(getHardwareNumber());
         }
             
         /// <inheritdoc cref="getCameraKeyword"/>
         internal static string getHWKeyword()
         {
-            var hwnPtr = getCameraKeyword();
-            var hwn = Marshal.PtrToStringAnsi(hwnPtr);
-            return hwn;
+            return Marshal.PtrToStringAnsi(getCameraKeyword());
         }
 
         /// <inheritdoc cref="getDefaultCalibrationChar"/>
         internal static string getDefaultCalibrationString()
         {
-            var p = getDefaultCalibrationChar();
-            var s = Marshal.PtrToStringAnsi(p);
-            return s;
+            return Marshal.PtrToStringAnsi(getDefaultCalibrationChar());
         }
 
         /// <inheritdoc cref="getCalibrationChar"/>
         internal static string getCalibrationString()
         {
-            var p = getCalibrationChar();
-            var s = Marshal.PtrToStringAnsi(p);
-            return s;
+            return Marshal.PtrToStringAnsi(getCalibrationChar());
         }
     }
 }

@@ -36,7 +36,7 @@ namespace DalraNo.GazeInput.Tobii
 		private tobii_notifications_callback_t DeviceNotificationCallback;
 		private tobii_gaze_point_callback_t GazePointCallback;
 		private tobii_user_presence_callback_t UserPresenceCallback;
-		private Thread _ReadEngineCallbacksThread;
+		private Thread _readEngineCallbacksThread;
 		private bool _disposed = false;
 
 
@@ -124,10 +124,10 @@ namespace DalraNo.GazeInput.Tobii
 			{
 				// A new reader thread starts only when none is running, so repeated Connect calls
 				// share one loop.
-				if (_ReadEngineCallbacksThread?.IsAlive != true)
+				if (_readEngineCallbacksThread?.IsAlive != true)
 				{
-					_ReadEngineCallbacksThread = new Thread(ReadEngineCallbacks) { IsBackground = true, Name = "TobiiStreamEngineReader" };
-					_ReadEngineCallbacksThread.Start();
+					_readEngineCallbacksThread = new Thread(ReadEngineCallbacks) { IsBackground = true, Name = "TobiiStreamEngineReader" };
+					_readEngineCallbacksThread.Start();
 				}
 				return true;
 			}
@@ -314,12 +314,11 @@ namespace DalraNo.GazeInput.Tobii
 						{
 							EyeDetectionStatus = EyeDetectionStatus.NoEyes;
 							DeviceStatus = DeviceStatus.DeviceNotConnected;
-							const int retryInterval = 15000; // 15 seconds;
-							Logger.Debug("tobii_device_process_callbacks {0}, retry in {1} ms", result, retryInterval);
+							Logger.Debug("tobii_device_process_callbacks {0}, retry in {1} ms", result, Constants.NotConnectedRetryMilliseconds);
 							GazeError?.Invoke(this, new NotFoundEventArgs("tobii_device_process_callbacks " + result));
 							// Sleeping 15000 ms after a connection failure keeps the loop from
 							// spinning and flooding GazeError while the device is gone.
-							Thread.Sleep(retryInterval);
+							Thread.Sleep(Constants.NotConnectedRetryMilliseconds);
 						}
 						else
 						{
@@ -403,12 +402,12 @@ namespace DalraNo.GazeInput.Tobii
 				if (result != tobii_error_t.TOBII_ERROR_NO_ERROR && result != tobii_error_t.TOBII_ERROR_NOT_SUBSCRIBED) Logger.Info("tobii_user_presence_unsubscribe {0}", result);
 			}
 
-			if (_ReadEngineCallbacksThread?.IsAlive ?? false)
+			if (_readEngineCallbacksThread?.IsAlive ?? false)
 			{
 				// The reader thread must be joined before the device is destroyed, since it still
 				// calls into the native handle until its loop ends.
-				_ReadEngineCallbacksThread.Join();
-				_ReadEngineCallbacksThread = null;
+				_readEngineCallbacksThread.Join();
+				_readEngineCallbacksThread = null;
 			}
 
 			// Handles are released in the reverse order of creation: device, then engine, then

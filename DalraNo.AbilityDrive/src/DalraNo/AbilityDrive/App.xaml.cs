@@ -108,7 +108,7 @@ namespace DalraNo.AbilityDrive {
 
 			// Waits up to 40 x 500 ms = 20 seconds for an earlier copy to release the mutex before
 			// trying to become the first instance.
-			for(int counter = 0; counter < 40; counter++) {
+			for(int counter = 0; counter < PREVIOUS_EXIT_WAIT_MS / PREVIOUS_EXIT_CHECK_INTERVAL; counter++) {
 				if (!SingleInstance<App>.Running(IDENTITY_MUTEX_ID)) break;
 
   // If the previous issue is gone (Exited), take the previous

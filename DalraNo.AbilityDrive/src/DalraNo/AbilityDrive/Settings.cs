@@ -131,7 +131,7 @@ namespace DalraNo.AbilityDrive
                     {
                         // Move still throws if the settings file exists. That failure is only
                         // logged.
-                        System.IO.File.Move(tempFile, SettingsFilePath);
+                        File.Move(tempFile, SettingsFilePath);
                     }
                     catch (Exception ex2)
                     {
@@ -154,8 +154,7 @@ namespace DalraNo.AbilityDrive
             if (!File.Exists(filePath))
                 return new Settings();
             var text = File.ReadAllText(filePath);
-            var settings = JsonSerializer.Deserialize<Settings>(text);
-            return settings;
+            return JsonSerializer.Deserialize<Settings>(text);
         }
 
         /// <summary>

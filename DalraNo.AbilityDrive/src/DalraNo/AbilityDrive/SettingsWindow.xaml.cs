@@ -212,18 +212,17 @@ namespace DalraNo.AbilityDrive
             // drive version below is queried on every tick.
             if (!_updateAvailable.HasValue)
             {
-                var update = await App.UpdateAvailable();
-                _updateAvailable = update;
+                _updateAvailable = await App.UpdateAvailable();
             }
 
             try
             {
                 // This yields null when the owner is not a MainWindow or it has no drive, which
                 // shows the "no ADT" error below.
-                var drive = (Owner as MainWindow)?._drive?.Version;
+                var version = (Owner as MainWindow)?._drive?.Version;
                 // If the query is cancelled, _iDriveVersion keeps its value from the previous
                 // tick.
-                _iDriveVersion = (drive != null) ? await drive : null;
+                _iDriveVersion = (version != null) ? await version : null;
             }
             catch (OperationCanceledException)
             {
@@ -257,7 +256,7 @@ namespace DalraNo.AbilityDrive
             }
 
             if (!string.IsNullOrEmpty(_iDriveVersion)) {
-                StatusMessages.Children.Add(UIHelpers.StatusMessage(_iDriveVersion ?? ""));
+                StatusMessages.Children.Add(UIHelpers.StatusMessage(_iDriveVersion));
             } else {
                 StatusMessages.Children.Add(UIHelpers.ErrorMessage(DalraNo.Localization.Resources.SettingsStatusNoADTDetected));
             }
@@ -342,7 +341,7 @@ namespace DalraNo.AbilityDrive
                 try
                 {
                     var currentProcess = Process.GetCurrentProcess();
-                    Logger.Debug("Restarting " + currentProcess.ProcessName + " due to SurfacePro.RestartOverride9");
+                    Logger.Debug("Restarting " + currentProcess.ProcessName + " due to SurfacePro.RestartOverride");
                     Process.Start(currentProcess.MainModule.FileName);
                 }
                 catch (Exception ex)

@@ -35,7 +35,7 @@ namespace Microsoft.Shell
                 // This frees the single block that holds both the pointer array and the strings.
                 // Every string must therefore be copied out before this runs, and it also runs
                 // when the parse failed.
-                var p = Kernel32.LocalFree(argv);
+                Kernel32.LocalFree(argv);
             }
         }
 

@@ -15,8 +15,8 @@ namespace DalraNo.Camera
             {
                 // Devices whose name contains this model string are left out; with no devices the
                 // result is an empty array.
-                return DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice).ToArray().Select((DsDevice d) => d).ToArray()
-                    .Where<DsDevice>((DsDevice d) => !d.Name.Contains("AIX850OEM")).ToArray<DsDevice>();
+                return DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice)
+                    .Where(d => !d.Name.Contains("AIX850OEM")).ToArray();
             } }
 
         public static bool SuppressNoSystemResource;

@@ -85,14 +85,14 @@ namespace DalraNo.Camera
 
                 // Keeps only uncompressed formats at 10 fps or more. Each later OrderByDescending
                 // re-sorts the whole sequence, so the last key wins and the earlier key only
-                // breaks ties, because LINQ sorting is stable. "most" and "least" end up ordered
-                // by frame rate first, with width deciding ties. "narrow" is ordered by width
-                // first, with frame rate deciding ties.
-                var low = captureFormats.FindAll(c => c.Item3 >= 10);
-                (Size, string, int) most = low.OrderByDescending(c => c.Item1.Width).OrderByDescending(c => c.Item3).FirstOrDefault();
-                (Size, string, int) least = low.OrderBy(c => c.Item1.Width).OrderByDescending(c => c.Item3).FirstOrDefault();
-                (Size, string, int) narrow = low.OrderByDescending(c => c.Item3).OrderByDescending(c => c.Item1.Width).FirstOrDefault(); ;
-                (Size, string, int) none = captureFormats.FindAll(c => c.Item2 != null).OrderByDescending(c => c.Item3).OrderByDescending(c => c.Item1.Width).FirstOrDefault(); ;
+                // breaks ties, because LINQ sorting is stable. "fastestWidest" and
+                // "fastestNarrowest" end up ordered by frame rate first, with width deciding ties.
+                // "widestFast" is ordered by width first, with frame rate deciding ties.
+                var fastFormats = captureFormats.FindAll(c => c.Item3 >= 10);
+                (Size, string, int) fastestWidest = fastFormats.OrderByDescending(c => c.Item1.Width).OrderByDescending(c => c.Item3).FirstOrDefault();
+                (Size, string, int) fastestNarrowest = fastFormats.OrderBy(c => c.Item1.Width).OrderByDescending(c => c.Item3).FirstOrDefault();
+                (Size, string, int) widestFast = fastFormats.OrderByDescending(c => c.Item3).OrderByDescending(c => c.Item1.Width).FirstOrDefault();
+                (Size, string, int) chosen = captureFormats.FindAll(c => c.Item2 != null).OrderByDescending(c => c.Item3).OrderByDescending(c => c.Item1.Width).FirstOrDefault();
 
                 // On machines with more than 4 processors the highest-rate, widest format is
                 // preferred. Smaller machines prefer the highest-rate, narrowest one. A default
@@ -101,23 +101,23 @@ namespace DalraNo.Camera
                 // whatever its rate.
                 if (Environment.ProcessorCount > 4)
                 {
-                    if (most.Item2 != null) { none = most; }
-                    else if (narrow.Item2 != null) { none = narrow; }
-                    else if (least.Item2 != null) { none = least; }
+                    if (fastestWidest.Item2 != null) { chosen = fastestWidest; }
+                    else if (widestFast.Item2 != null) { chosen = widestFast; }
+                    else if (fastestNarrowest.Item2 != null) { chosen = fastestNarrowest; }
                 }
                 else
                 {
-                    if (least.Item2 != null) { none = least; }
-                    else if (narrow.Item2 != null) { none = narrow; }
-                    else if (most.Item2 != null) { none = most; }
+                    if (fastestNarrowest.Item2 != null) { chosen = fastestNarrowest; }
+                    else if (widestFast.Item2 != null) { chosen = widestFast; }
+                    else if (fastestWidest.Item2 != null) { chosen = fastestWidest; }
                 }
 
                 // If captureFormats is empty, every candidate is the default tuple, NativeSize
                 // becomes 0x0, and later matching finds no media type.
-                NativeSize = none.Item1;
+                NativeSize = chosen.Item1;
 
                 // On rotated cameras, NativeSize is width : height inverted
-                if (none.Item1.Height > none.Item1.Width)
+                if (chosen.Item1.Height > chosen.Item1.Width)
                 {
                     IBaseFilter rotatingFilter = null;
 
@@ -139,7 +139,7 @@ namespace DalraNo.Camera
                         _filterGraph.AddFilter(rotatingFilter, "Rotate Filter");
                         // Width and height are swapped so NativeSize describes the rotated output.
                         // For example, a 720x1280 capture is reported as 1280x720.
-                        NativeSize = new Size(none.Item1.Height, none.Item1.Width);
+                        NativeSize = new Size(chosen.Item1.Height, chosen.Item1.Width);
                     }
                 }
 
@@ -188,7 +188,7 @@ namespace DalraNo.Camera
 
                 // The chosen format must be set before RenderStream connects the pins. Its return
                 // value is not checked, so the graph may connect in the device's default format.
-                SetVideoCaptureParameters(capGraph, captureFilter, none);
+                SetVideoCaptureParameters(capGraph, captureFilter, chosen);
 
                 var videoMixingRenderer9 = CreateVideoMixingRenderer9(_filterGraph);
                 if (videoMixingRenderer9 == null)

@@ -47,17 +47,17 @@ namespace DalraNo.IDrive
                     return false;
                 }
                 Logger.Trace($"Interrogating port {comName}");
-                Dictionary<string, ReflectaInterfaceBase> ret;
+                Dictionary<string, ReflectaInterfaceBase> interfaces;
                 try
                 {
-                    ret = await reflecta.DetectInterfaces();
+                    interfaces = await reflecta.DetectInterfaces();
                 }
                 catch
                 {
                     reflecta.Dispose();
                     throw;
                 }
-                if (ret == null)
+                if (interfaces == null)
                 {
                     Logger.Trace("No reflecta interfaces found");
                     reflecta.Dispose();
