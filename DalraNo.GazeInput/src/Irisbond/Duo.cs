@@ -218,7 +218,7 @@ namespace DalraNo.GazeInput.Irisbond
 			{
 				var found = task.Result;
 				Logger.Trace($"{(found ? "Detected" : "Not Detected")} after {stopwatch.ElapsedMilliseconds}");
-				return task.Result;
+				return found;
 			}
 			catch (AggregateException ae)
 			{

@@ -70,13 +70,13 @@ namespace DalraNo.Camera
             // Returns true once playback has been queued; the real outcome arrives later through
             // Attached or Error.
             Task.Run(() => camera.Play())
-                .ContinueWith((success) =>
+                .ContinueWith(playTask =>
                 {
                     // The continuation runs on a pool thread, so sizing and adding to the panel
                     // must go through the dispatcher.
                     Dispatcher.Invoke(() =>
                     {
-                        if (success.Result)
+                        if (playTask.Result)
                         {
                             // Both the view and the panel take the device's native resolution, so
                             // the picture is shown unscaled.
